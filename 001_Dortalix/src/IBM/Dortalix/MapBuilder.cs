@@ -1,0 +1,132 @@
+/*
+ * Works as a type-tree handler that turns scanned items into rules held by an Mms document, and
+ * stores the input and output tree files, data files and root path for the map. Each StartItem
+ * builds a Rule and files it under the map name on top of the name stack. EndTypeTree passes the
+ * map name and path to the Mms. Most setters only store a value; the output tree file and the log
+ * stream also write into the native scanner.
+ */
+using System;
+using System.IO;
+using System.Collections;
+using System.Runtime.InteropServices;
+
+namespace IBM.Dortalix
+{
+    public class MapBuilder : TypeTreeHandler
+    {
+        Mms m_mms;
+
+        string m_mapName;
+        string m_mapPath;
+        
+        unsafe void* m_inputDB;                 
+        string m_inputTreeFile;
+        string m_inputFile;        
+        string m_inputRootPath;
+        ushort m_inputRootType;        
+        
+        unsafe void* m_outputDB;   
+        string m_outputTreeFile;
+        string m_outputFile;
+        ushort m_outputRootType;
+        
+        Stack m_typeStack;
+        Stack m_mapStack;
+        Stack m_mapNameStack;
+        Stack m_choiceStack;
+
+        public unsafe void* InputDB {
+            get {
+                return m_inputDB;
+            }
+        }
+        public unsafe void* OutputDB {
+            get {
+                return m_outputDB;
+            }
+        }
+        public Stack TypeStack {
+            get {
+                return m_typeStack;
+            }
+        }
+        public Stack MapNameStack {
+            get {
+                return m_mapNameStack;
+            }
+        }
+
+        public override void EndTypeTree()
+        {
+            m_mms.ImportFromXml(m_mapName, m_mapPath);
+        }
+
+        public override void StartItem(Item item)
+        {
+            Rule rule = new Rule(this);
+            rule.FromItem(item);
+            // Peek needs a map name on the stack; an empty stack throws InvalidOperationException.
+            m_mms.AddRule((string)m_mapNameStack.Peek(), rule);
+        }
+        public override void EndItem(Item item)
+        {
+        }
+
+        public void SetInputTreeFile(string inputTreeFile) {
+            m_inputTreeFile = inputTreeFile;
+        }
+        public void SetInputFile(string inputFile) {
+            m_inputFile = inputFile;
+        }
+        public void SetInputRootPath(string inputRootPath) {
+            m_inputRootPath = inputRootPath;
+        }
+        public unsafe void SetOutputTreeFile(string outputTreeFile) {
+            m_outputTreeFile = outputTreeFile;
+            if(m_Scanner != null) {
+                sbyte* ptr;
+                // The converted buffer pointer goes into the scanner's field at offset 4, the same
+                // slot that Module.SetScannerTreeFile writes.
+                ptr = Module.ToCharPtr(outputTreeFile);
+                *(int*)(((int)m_Scanner) + 4) = (int)ptr;
+            }
+        }
+
+        public void SetOutputFile(string outputFile) {
+            m_outputFile = outputFile;
+        }
+  
+        /// <summary>
+        /// Retargets the scanner's handle at offset 32 and passes the stream to the Mms, so
+        /// scanner, builder and map document log to one stream. m_Scanner and m_mms must be set
+        /// first.
+        /// </summary>
+        public override unsafe void SetLogStream(System.IO.StreamWriter logStream) {
+            m_logStream = logStream;
+            nint myIntPtr; GCHandle gcHandle;
+            myIntPtr = new IntPtr(*(int*)(((int)m_Scanner) + 32));
+            gcHandle = (GCHandle)myIntPtr;
+            gcHandle.Target = logStream;
+            m_mms.SetLogStream(logStream);
+        }
+
+        /// <summary>
+        /// Returns the number after the last character with code 95 in a C string, so a name ending
+        /// in that character and 12 gives 12. A null name, a missing character or non-digits after
+        /// it give 0. atoi's result is cut to 16 bits, so 70000 becomes 4464.
+        /// </summary>
+        private unsafe ushort GetHTypeFromName(sbyte* typeName) {
+            sbyte* cloc;
+            ushort typeInstanceID = 0;
+
+            if(null != typeName) {
+                cloc = Module.strrchr(typeName, 95);
+                if (null != cloc) {
+                    typeInstanceID = (ushort)Module.atoi(cloc + 1);
+                }
+            }
+
+            return typeInstanceID;
+        }
+   }
+}

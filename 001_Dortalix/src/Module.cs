@@ -1,0 +1,345 @@
+/*
+ * Bridges managed code to the native type-database, map-file and C runtime libraries, and runs an
+ * external schema export process. The helpers turn managed strings into calloc'd single-byte
+ * buffers. They also read and write 32-bit slots at fixed byte offsets inside a native scanner
+ * structure, and manage GCHandle values stored in native memory so that native structures can
+ * reach managed log streams and handlers. Handle slots are used in order: Init allocates, Assign
+ * sets the target, Get or Dereference reads it, and Free releases it once.
+ */
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Security;
+
+internal class Module
+{
+    [DllImport("CLUtility.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetStringFromID", SetLastError = false)]
+    public static extern unsafe void GetStringFromID([InAttribute()] [OutAttribute()] sbyte* StringID, [InAttribute()] [Out()] ushort* StringValue);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "GetTypeName", SetLastError = false)]
+    public static extern unsafe sbyte* GetTypeName([InAttribute()] void* hDB,[In()] ushort hType,[InAttribute()] [Out()] sbyte* lpszTypeName,[In()] ushort wLen);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "GetReversePathName", SetLastError = false)]
+    public static extern unsafe sbyte* GetReversePathName([InAttribute()] void* hDB,[In()] ushort hType,[InAttribute()] [Out()] sbyte* lpszTypeName,[In()] ushort wLen);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "GetTypeHandle", SetLastError = false)]
+    public static extern unsafe ushort GetTypeHandle([InAttribute()] void* hDB,[InAttribute()] [Out()] sbyte* lpszPathName);
+
+    /// <summary>
+    /// The void* returned here is the hDB handle that the other type-database functions take until
+    /// CloseTypeDB is called with it.
+    /// </summary>
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "OpenTypeDB", SetLastError = false)]
+    public static extern unsafe void* OpenTypeDB([InAttribute()] [OutAttribute()] sbyte* lpszDBPath, byte byOpenFlags);
+
+    [DllImport("mapsdb32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "CloseMapFile", SetLastError = false)]
+    public static extern unsafe int CloseMapFile([InAttribute()] void* hMSF);
+
+    [DllImport("mapsdb32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "SaveMapFile", SetLastError = false)]
+    public static extern unsafe int SaveMapFile([InAttribute()] void* hMSF,[InAttribute()] [Out()] sbyte* lpszFileName, short nBackup);
+
+    [DllImport("mapimp.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "ImportMap", SetLastError = false)]
+    public static extern unsafe void* ImportMap([InAttribute()][Out()] sbyte* lpszMMXFileName);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetTypeStringEx", SetLastError = false)]
+    public static extern unsafe short GetTypeStringEx([InAttribute()] void* hDB,[In()] ushort hType,[In()] ushort wString, [InAttribute()] [Out()] ushort* lpszString,[In()] ushort wLen);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetPathName", SetLastError = false)]
+    public static extern unsafe sbyte* GetPathName([In()][Out()] void* hDB,[In()] ushort hType,[InAttribute()][Out()] sbyte* lpszPathName,[In()] ushort wLen);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetTypeInfo", SetLastError = false)]
+    public static extern unsafe int GetTypeInfo([InAttribute()] void* hDB,[In()] ushort hType, IBM.Dortalix.TypesDB.tagTypeInfo* typeInfo);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetRelativeTypeName", SetLastError = false)]
+    public static extern unsafe int GetRelativeTypeName([InAttribute()] void* hDB,[In()] ushort hType,[In()] ushort hRelativeType,[InAttribute()] [Out()] byte* lpbyOutBuf,[InAttribute()] [Out()] ushort* lpwOutBufLen);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetWhereUsed", SetLastError = false)]
+    public static extern unsafe int GetWhereUsed([InAttribute()] void* hDB,[In()] ushort hType,[InAttribute()][Out()] IBM.Dortalix.TypesDB.tagWhereUsed* lpWU, byte byFlags);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetComponent", SetLastError = false)]
+    public static extern unsafe int GetComponent([InAttribute()] void* hDB,[In()] ushort hType,[In()] ushort wIndex,[InAttribute()][Out()] IBM.Dortalix.TypesDB.tagComponent* lpComponent);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = false, EntryPoint = "GetComponentCount", SetLastError = false)]
+    public static extern unsafe ushort GetComponentCount([InAttribute()] void* hDB,[In()] ushort hType);
+
+    [DllImport("typesd32.dll", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "CloseTypeDB", SetLastError = false)]
+    public static extern unsafe int CloseTypeDB([InAttribute()] void* hDB);
+
+    /// <summary>
+    /// These are C runtime functions bound as unmanaged methods; ToCharPtr relies on calloc
+    /// zero-filling its buffer to get a terminator.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe void* calloc(uint p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe void* @new(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe void delete(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe int atoi(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe sbyte* strrchr(sbyte* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern int __CxxQueryExceptionSize();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe int __CxxDetectRethrow(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity()]
+    public static extern uint _wmainCRTStartup();
+
+
+    /// <summary>
+    /// Allocates Length + 1 zeroed bytes, so the last byte stays zero and ends the string. Each
+    /// char is narrowed to its low byte, so only single-byte characters come through unchanged.
+    /// Example: "ab" gives a 3-byte buffer holding a, b, 0. Null or empty input returns null, not
+    /// an empty C string, and the buffer is not freed here.
+    /// </summary>
+    public static unsafe sbyte* ToCharPtr(string input)
+    {
+        sbyte* cursor;
+        System.Collections.IEnumerator char_enumerator;
+        sbyte* buffer = null;
+        if (null != input && 0 != input.Length)
+        {
+            buffer = (sbyte*)calloc((uint)(input.Length + 1), 1);
+            char_enumerator = input.GetEnumerator();
+            if (char_enumerator.MoveNext())
+            {
+                cursor = buffer;
+                do
+                {
+                    *cursor = (sbyte)(char)char_enumerator.Current;
+                    cursor++;
+                } while (char_enumerator.MoveNext());
+            }
+        }
+        return buffer;
+    }
+
+    /// <summary>
+    /// Reads the 32-bit GCHandle value at byte offset 32 of the scanner and retargets that handle
+    /// at logStream. The handle must already be allocated; the slot itself is not changed.
+    /// </summary>
+    public static unsafe void SetScannerLogStream(IBM.Dortalix.TypeTreeScanner* sender, System.IO.StreamWriter logStream)
+    {
+        nint myIntPtr; GCHandle gcHandle2;
+        myIntPtr = new IntPtr(*(int*)(((int)sender) + 32));
+        gcHandle2 = (GCHandle)myIntPtr;
+        gcHandle2.Target = logStream;
+    }
+    
+    /// <summary>
+    /// Returns the scanner's first 32-bit field as a pointer.
+    /// </summary>
+    public static unsafe void* GetScannerDB(IBM.Dortalix.TypeTreeScanner* sender) {
+        return (void*)*(int*)sender;
+    }
+    
+    /// <summary>
+    /// Only the pointer is stored at offset 4, so the buffer must stay alive while the scanner uses
+    /// it.
+    /// </summary>
+    public static unsafe void SetScannerTreeFile(IBM.Dortalix.TypeTreeScanner* sender, sbyte* value) {
+        *(int*)(((int)sender) + 4) = (int)value;
+    }
+    
+    /// <summary>
+    /// Reads offset 8, the slot that SetScannerTypePath writes.
+    /// </summary>
+    public static unsafe sbyte* GetScannerTypePath(IBM.Dortalix.TypeTreeScanner* sender) {
+        return (sbyte*)*(int*)(((int)sender) + 8);
+    }
+    
+    /// <summary>
+    /// Retargets the handle whose value is stored at root. Init must run first, because converting
+    /// a zero slot to a GCHandle throws.
+    /// </summary>
+    public static unsafe System.IntPtr* AssignLogStreamRoot(System.IntPtr* root, System.IO.StreamWriter log) {
+        nint myIntPtr; GCHandle gcHandle;
+        myIntPtr = new IntPtr(*(int*)root);
+        gcHandle = (GCHandle)myIntPtr;
+        gcHandle.Target = log;
+        return root;
+    }
+    
+    /// <summary>
+    /// Allocates a new handle to the object that source's handle targets and stores it in root.
+    /// Both slots then refer to one object, but each handle must be freed on its own.
+    /// </summary>
+    public static unsafe System.IntPtr* CopyHandlerRoot(System.IntPtr* root, System.IntPtr* source) {
+        nint myIntPtr; GCHandle gcHandle;
+        System.IntPtr myIntPtr3; GCHandle gcHandle2;
+        myIntPtr = new IntPtr(*(int*)source);
+        gcHandle = (GCHandle)myIntPtr;
+        gcHandle2 = GCHandle.Alloc(gcHandle.Target);
+        myIntPtr3 = (IntPtr)gcHandle2;
+        *(int*)root = myIntPtr3.ToInt32();
+        return root;
+    }
+    
+    /// <summary>
+    /// Allocates a normal handle with a null target and stores its 32-bit value at root. Later
+    /// Assign calls can then retarget it without allocating again, and nothing is kept alive until
+    /// a target is assigned.
+    /// </summary>
+    public static unsafe System.IntPtr* InitLogStreamRoot(System.IntPtr* root) {
+        nint myIntPtr; GCHandle gcHandle = GCHandle.Alloc(null);
+        System.IntPtr intPtr; GCHandle gcHandle2;
+        gcHandle2 = gcHandle;
+        myIntPtr = (IntPtr)gcHandle2;
+        intPtr = myIntPtr;
+        *(int*)root = intPtr.ToInt32();
+        return root;
+    }
+    
+    /// <summary>
+    /// Frees the handle and zeroes the slot, so a second call throws when it converts zero to a
+    /// GCHandle.
+    /// </summary>
+    public static unsafe void FreeLogStreamRoot(System.IntPtr* log) {
+        nint myIntPtr; GCHandle gcHandle; GCHandle gcHandle1;
+        myIntPtr = new IntPtr(*(int*)log);
+        gcHandle = (GCHandle)myIntPtr;
+        gcHandle1 = gcHandle;
+        gcHandle1.Free();
+        *(int*)log = 0;
+    }
+    
+    /// <summary>
+    /// A null target returns null; a target that is not a StreamWriter makes the cast throw
+    /// InvalidCastException.
+    /// </summary>
+    public static unsafe System.IO.StreamWriter GetLogStreamRootTarget(System.IntPtr* h) {
+        nint myIntPtr; GCHandle gcHandle;
+        myIntPtr = new IntPtr(*(int*)h);
+        gcHandle = (GCHandle)myIntPtr;
+        return (System.IO.StreamWriter)gcHandle.Target;
+    }
+    
+    public static unsafe void SetScannerTypePath(IBM.Dortalix.TypeTreeScanner* sender, sbyte* value) {
+        *(int*)(((int)sender) + 8) = (int)value;
+    }
+
+    /// <summary>
+    /// Allocates the same way as InitLogStreamRoot; only the target type used by the paired Assign
+    /// and Get methods differs.
+    /// </summary>
+    public static unsafe System.IntPtr* InitHandlerRoot(System.IntPtr* root) {
+        nint myIntPtr; GCHandle gcHandle = GCHandle.Alloc(null);
+        System.IntPtr intPtr; GCHandle gcHandle2;
+        gcHandle2 = gcHandle;
+        myIntPtr = (IntPtr)gcHandle2;
+        intPtr = myIntPtr;
+        *(int*)root = intPtr.ToInt32();
+        return root;
+    }
+
+    public static unsafe void FreeHandlerRoot(System.IntPtr* h) {
+        nint myIntPtr; GCHandle gcHandle; GCHandle gcHandle1;
+        myIntPtr = new IntPtr(*(int*)h);
+        gcHandle = (GCHandle)myIntPtr;
+        gcHandle1 = gcHandle;
+        gcHandle1.Free();
+        *(int*)h = 0;
+    }
+
+    public static unsafe System.IntPtr* AssignHandlerRoot(System.IntPtr* root, IBM.Dortalix.TypeTreeHandler handler) {
+        nint myIntPtr; GCHandle gcHandle;
+        myIntPtr = new IntPtr(*(int*)root);
+        gcHandle = (GCHandle)myIntPtr;
+        gcHandle.Target = handler;
+        return root;
+    }
+   
+    public static unsafe IBM.Dortalix.TypeTreeHandler GetHandlerRootTarget(System.IntPtr* h) {
+        nint myIntPtr; GCHandle gcHandle;
+        myIntPtr = new IntPtr(*(int*)h);
+        gcHandle = (GCHandle)myIntPtr;
+        return (IBM.Dortalix.TypeTreeHandler)gcHandle.Target;
+    }
+
+    /// <summary>
+    /// Reads exactly as GetHandlerRootTarget does.
+    /// </summary>
+    public static unsafe IBM.Dortalix.TypeTreeHandler DereferenceHandlerRoot(System.IntPtr* h) {
+        nint myIntPtr; GCHandle gcHandle;
+        myIntPtr = new IntPtr(*(int*)h);
+        gcHandle = (GCHandle)myIntPtr;
+        return (IBM.Dortalix.TypeTreeHandler)gcHandle.Target;
+    }
+
+    /// <summary>
+    /// Runs the export executable hidden and without the shell, then blocks until it exits. The
+    /// result comes only from the log file: 1 when it exists and is non-empty, otherwise 0. The
+    /// process exit code plays no part.
+    /// </summary>
+    public static int RunExportAsSchema(string treeFile, string typePath, string schemaFile, string logFile) {
+        StringBuilder commandLine = new StringBuilder();
+        // Each argument is escaped and wrapped in quotes, so a path with spaces stays one
+        // argument; a null argument formats as empty quotes.
+        commandLine.AppendFormat("\"{0}\" \"{1}\" \"{2}\" ", EscapeArgument(treeFile), EscapeArgument(typePath), EscapeArgument(schemaFile));
+        commandLine.AppendFormat("\"{0}\"", EscapeArgument(logFile));
+            
+        System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo("dtxxsdexport.exe", commandLine.ToString());
+        processStartInfo.CreateNoWindow = true;
+        processStartInfo.UseShellExecute = false;
+       
+        System.Diagnostics.Process asnCompiler = new System.Diagnostics.Process();
+        asnCompiler.EnableRaisingEvents = false;
+        asnCompiler.StartInfo = processStartInfo;                        
+        // Start throws if the executable cannot be found by name, and nothing here catches that.
+        asnCompiler.Start();        
+        asnCompiler.WaitForExit();
+
+        // FileInfo is created after the process exits, so Exists and Length show the file as the
+        // tool left it.
+        System.IO.FileInfo logFileInfo = new System.IO.FileInfo(logFile);
+        if(logFileInfo.Exists && 0 != logFileInfo.Length) {
+            return 1;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Follows the Windows command-line rules for an argument that the caller wraps in double
+    /// quotes. The first pattern doubles any backslashes just before a quote and escapes the quote,
+    /// so a\"b becomes a\\\"b. The second doubles a trailing run of backslashes so it cannot escape
+    /// the closing quote: C:\dir\ becomes C:\dir\\. Null is returned unchanged.
+    /// </summary>
+    private static string EscapeArgument(string value) {
+        if (null == value) {
+            return value;
+        }
+        string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+        return Regex.Replace(escaped, "(\\\\+)$", "$1$1");
+    }
+}
