@@ -92,11 +92,11 @@ internal partial class Module {
 	/// read the tree-file field.
 	/// </summary>
 	public static unsafe void SetScannerTreeFile(Dortalix.SchemaExport.TypeTreeScanner* r, sbyte* value) {
-		*(sbyte**)((byte*)r + 4) = value;
+		*(int*)((byte*)r + 4) = (int)value;
 	}
 
 	public static unsafe void SetScannerRootName(Dortalix.SchemaExport.TypeTreeScanner* r, sbyte* value) {
-		*(sbyte**)((byte*)r + 8) = value;
+		*(int*)((byte*)r + 8) = (int)value;
 	}
 
 	/// <summary>
@@ -126,6 +126,123 @@ internal partial class Module {
 			delete(r);
 		}
 		return r;
+	}
+
+	/// <summary>
+	/// Frees the handle slots and closes the database that the scan opened.
+	/// </summary>
+	public static unsafe void DestroyScanner(Dortalix.SchemaExport.TypeTreeScanner* r) {
+		FreeTypeRoot((TypeRoot*)((byte*)r + 12));
+		FreeStackRoot((StackRoot*)((byte*)r + 16));
+		FreeParserRoot((ParserRoot*)((byte*)r + 20));
+		FreeFactoryRoot((FactoryRoot*)((byte*)r + 24));
+		FreeWriterRoot((WriterRoot*)((byte*)r + 28));
+		if (*(int*)r != 0) {
+			CloseTypeDB((void*)*(int*)r);
+		}
+	}
+
+	/// <summary>
+	/// Opens the tree file named at offset 4 into offset 0, then walks the type named at offset 8
+	/// into the root slot, with a factory sized for every handle and an empty group stack. When
+	/// the file can't be read or the type isn't in it, the log stream at offset 28 says so and
+	/// false is returned.
+	/// </summary>
+	public static unsafe bool ScanTypeTree(Dortalix.SchemaExport.TypeTreeScanner* r) {
+		StreamWriter log = GetWriterRoot((WriterRoot*)((byte*)r + 28));
+		sbyte* treeFile = (sbyte*)*(int*)((byte*)r + 4);
+		sbyte* rootName = (sbyte*)*(int*)((byte*)r + 8);
+		void* db = OpenTypeDB(treeFile, 0);
+		*(int*)r = (int)db;
+		if (db == null) {
+			log.WriteLine("The type tree file {0} can't be read.", new string(treeFile));
+			return false;
+		}
+		ushort root = GetTypeHandle(db, rootName);
+		if (root == 0) {
+			log.WriteLine("The type {0} is not in the type tree file {1}.", new string(rootName), new string(treeFile));
+			return false;
+		}
+		SetFactoryRoot((FactoryRoot*)((byte*)r + 24), new Dortalix.SchemaExport.TypeFactory(GetMaxHType(db) + 1));
+		SetStackRoot((StackRoot*)((byte*)r + 16), new Stack());
+		ScanType(r, root, 1, 1);
+		return true;
+	}
+
+	/// <summary>
+	/// Adds one type to the tree. A group is pushed on the stack while its components are walked;
+	/// a group that the factory hands out again comes back global and is added without its
+	/// components, which its first place already holds.
+	/// </summary>
+	public static unsafe void ScanType(Dortalix.SchemaExport.TypeTreeScanner* r, ushort type, int min, int max) {
+		void* db = (void*)*(int*)r;
+		tagTypeInfo typeInfo;
+		tagComponent component;
+		GetTypeInfo(db, type, &typeInfo);
+		if (*(int*)&typeInfo == 1) {
+			AddScannerItem(r, type, min, max);
+			return;
+		}
+		Dortalix.SchemaExport.Group group = (Dortalix.SchemaExport.Group)GetFactoryRoot((FactoryRoot*)((byte*)r + 24)).Create(db, type, min, max, 2);
+		if (GetTypeRoot((TypeRoot*)((byte*)r + 12)) == null) {
+			SetTypeRoot((TypeRoot*)((byte*)r + 12), group);
+		}
+		Dortalix.SchemaExport.Group parent = PeekScannerGroup(r);
+		if (parent != null) {
+			parent.Components.Add(group);
+		}
+		if (group.IsGlobal) {
+			return;
+		}
+		Stack stack = GetStackRoot((StackRoot*)((byte*)r + 16));
+		stack.Push(group);
+		ushort count = GetComponentCount(db, type);
+		for (ushort i = 0; i < count; i++) {
+			GetComponent(db, type, i, &component);
+			ScanType(r, (ushort)*(int*)&component, *(int*)((byte*)&component + 4), *(int*)((byte*)&component + 8));
+		}
+		stack.Pop();
+	}
+
+	/// <summary>
+	/// dtxxsdexport treeFile typePath schemaFile logFile: scans the type, prints its tree and
+	/// writes its XML Schema. Problems go to the log file, and then no schema is written.
+	/// </summary>
+	public static unsafe int Main(string[] args) {
+		if (args.Length != 4) {
+			Console.WriteLine("usage: dtxxsdexport <treeFile> <typePath> <schemaFile> <logFile>");
+			return 1;
+		}
+		StreamWriter log = new StreamWriter(args[3]);
+		Dortalix.SchemaExport.TypeTreeScanner* r = (Dortalix.SchemaExport.TypeTreeScanner*)@new(32u);
+		InitTypeRoot((TypeRoot*)((byte*)r + 12));
+		InitStackRoot((StackRoot*)((byte*)r + 16));
+		InitParserRoot((ParserRoot*)((byte*)r + 20));
+		InitFactoryRoot((FactoryRoot*)((byte*)r + 24));
+		SetWriterRoot(InitWriterRoot((WriterRoot*)((byte*)r + 28)), log);
+		SetScannerTreeFile(r, ToCharPtr(args[0]));
+		SetScannerRootName(r, ToCharPtr(args[1]));
+		int result = 1;
+		if (ScanTypeTree(r)) {
+			Dortalix.SchemaExport.Type root = GetTypeRoot((TypeRoot*)((byte*)r + 12));
+			PrintTypeTree(r, root, 0);
+			Dortalix.SchemaExport.TypeTreeParser parser = new Dortalix.SchemaExport.TypeTreeParser(r);
+			SetParserRoot((ParserRoot*)((byte*)r + 20), parser);
+			parser.StartTypeTree();
+			if (root is Dortalix.SchemaExport.Group) {
+				parser.StartGroup((Dortalix.SchemaExport.Group)root);
+			} else {
+				parser.StartItem((Dortalix.SchemaExport.Item)root);
+			}
+			parser.EndTypeTree();
+			using (StreamWriter schema = new StreamWriter(args[2])) {
+				parser.GetXmlSchema().Write(schema);
+			}
+			result = 0;
+		}
+		DeleteScanner(r, 1u);
+		log.Close();
+		return result;
 	}
 
 	/// <summary>
@@ -221,7 +338,7 @@ internal partial class Module {
 		GCHandle gCHandle2 = gCHandle;
 		// Type class 1 asks the factory for an Item. A handle the factory has already built
 		// returns the same object, now marked global.
-		Dortalix.SchemaExport.Item item = (Dortalix.SchemaExport.Item)((Dortalix.SchemaExport.TypeFactory)gCHandle2.Target).Create(*(void**)r, type, min, max, 1);
+		Dortalix.SchemaExport.Item item = (Dortalix.SchemaExport.Item)((Dortalix.SchemaExport.TypeFactory)gCHandle2.Target).Create((void*)*(int*)r, type, min, max, 1);
 		GCHandle gCHandle3 = (GCHandle)new IntPtr(*(int*)((byte*)r + 12));
 		GCHandle gCHandle4 = gCHandle3;
 		// Only the first item added while the root slot is empty becomes the root; later items

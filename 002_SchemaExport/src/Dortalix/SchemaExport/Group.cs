@@ -20,6 +20,15 @@ namespace Dortalix.SchemaExport
 
 		private ArrayList m_Components;
 
+		/// <summary>
+		/// The subclass is read from the type information at offset 4.
+		/// </summary>
+		public unsafe Group(void* db, ushort type, int min, int max) : base(db, type, min, max) {
+			tagTypeInfo typeInfo;
+			Module.GetTypeInfo(db, type, &typeInfo);
+			this.m_GroupSubClass = (Group.GroupSubClasses)(*(int*)((byte*)&typeInfo + 4));
+		}
+
 		public Group.GroupSubClasses GroupSubClass {
 			get {
 				return this.m_GroupSubClass;

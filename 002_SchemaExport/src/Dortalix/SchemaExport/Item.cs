@@ -41,6 +41,40 @@ namespace Dortalix.SchemaExport
 
 		private unsafe tagMember** m_RestrictionList;
 
+		/// <summary>
+		/// The subclass is read from the type information at offset 4, and each value restriction
+		/// is copied into a member record of its own.
+		/// </summary>
+		public unsafe Item(void* db, ushort type, int min, int max) : base(db, type, min, max) {
+			tagTypeInfo typeInfo;
+			Module.GetTypeInfo(db, type, &typeInfo);
+			this.m_ItemSubClass = (Item.ItemSubClasses)(*(int*)((byte*)&typeInfo + 4));
+			this.m_RestrictionCount = Module.GetMemberCount(db, type);
+			this.m_RestrictionList = (tagMember**)Module.calloc((uint)this.m_RestrictionCount, (uint)sizeof(tagMember*));
+			for (int i = 0; i < this.m_RestrictionCount; i++) {
+				this.m_RestrictionList[i] = (tagMember*)Module.calloc(1u, (uint)sizeof(tagMember));
+				Module.GetMember(db, type, (ushort)i, this.m_RestrictionList[i]);
+			}
+			this.m_HasFacets = this.m_RestrictionCount != 0;
+		}
+
+		/// <summary>
+		/// Maps the subclass to an XML Schema built-in type name: Number gives integer, Text and
+		/// Syntax both give string, and DateTime gives dateTime.
+		/// </summary>
+		public string GetItemType() {
+			switch (this.m_ItemSubClass) {
+			case Item.ItemSubClasses.SubClass_Number:
+				return "integer";
+			case Item.ItemSubClasses.SubClass_DateTime:
+				return "dateTime";
+			case Item.ItemSubClasses.SubClass_Text:
+			case Item.ItemSubClasses.SubClass_Syntax:
+				return "string";
+			}
+			return null;
+		}
+
 		public Item.ItemSubClasses ItemSubClass {
 			get {
 				return this.m_ItemSubClass;

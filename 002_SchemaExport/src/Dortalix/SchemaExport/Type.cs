@@ -32,6 +32,18 @@ namespace Dortalix.SchemaExport
 		/// </summary>
 		protected bool m_WasVisited;
 
+		/// <summary>
+		/// Fixes where the node came from and its bounds, and reads its name from the database.
+		/// </summary>
+		protected unsafe Type(void* db, ushort type, int min, int max) {
+			sbyte* name = stackalloc sbyte[256];
+			m_DB = db;
+			m_HType = type;
+			m_Min = min;
+			m_Max = max;
+			m_TypeName = new string(Module.GetTypeName(db, type, name, 256));
+		}
+
 		public ushort HType {
 			get {
 				return m_HType;

@@ -19,6 +19,11 @@ namespace Dortalix.SchemaExport
 
 		private XmlSchemaBuilder m_SchemaBuilder;
 
+		public unsafe TypeTreeParser(TypeTreeScanner* scanner) {
+			this.m_Scanner = scanner;
+			this.m_SchemaBuilder = new XmlSchemaBuilder(this);
+		}
+
 		public unsafe TypeTreeScanner* Scanner {
 			get {
 				return this.m_Scanner;
@@ -31,6 +36,10 @@ namespace Dortalix.SchemaExport
 
 		public override void EndItem(Item item) {
 			this.m_SchemaBuilder.EndItem(item);
+		}
+
+		public override void StartTypeTree() {
+			this.m_SchemaBuilder.StartTypeTree();
 		}
 
 		public override void EndTypeTree() {
@@ -78,7 +87,7 @@ namespace Dortalix.SchemaExport
 		/// </summary>
 		public unsafe void SetTypeTree(sbyte* treeFile) {
 			if (this.m_Scanner != null) {
-				*(sbyte**)((byte*)this.m_Scanner + 4) = treeFile;
+				*(int*)((byte*)this.m_Scanner + 4) = (int)treeFile;
 			}
 		}
 

@@ -280,6 +280,14 @@ namespace Dortalix.SchemaExport
 		{
 		}
 
+		/// <summary>
+		/// Compiles the finished schema; what it finds is reported through SchemaValidation.
+		/// </summary>
+		public void EndTypeTree()
+		{
+			m_Schema.Compile(new ValidationEventHandler(SchemaValidation));
+		}
+
 		public void OptimizeSchema()
 		{
 		}
@@ -393,6 +401,24 @@ namespace Dortalix.SchemaExport
 			schemaType.Content = restriction;
 		}
 
+		/// <summary>
+		/// Restricts xs:string to the item's values, one enumeration facet for each.
+		/// </summary>
+		private unsafe void CreateStringType(Item type, XmlSchemaSimpleType schemaType)
+		{
+			XmlSchemaSimpleTypeRestriction restriction = new XmlSchemaSimpleTypeRestriction();
+			restriction.BaseTypeName = new XmlQualifiedName("string", "http://www.w3.org/2001/XMLSchema");
+
+			for(int i = 0; i < type.RestrictionCount; i++)
+			{
+				XmlSchemaEnumerationFacet facet = new XmlSchemaEnumerationFacet();
+				facet.Value = new string((sbyte*)type[i]);
+				restriction.Facets.Add(facet);
+			}
+
+			schemaType.Content = restriction;
+		}
+
 		private void CreateDateTimeType(Item type, XmlSchemaSimpleType schemaType)
 		{
 			XmlSchemaSimpleTypeRestriction restriction = new XmlSchemaSimpleTypeRestriction();
@@ -479,6 +505,14 @@ namespace Dortalix.SchemaExport
 				element.Id = CreateUniqueId(id);
 
 			return element;
+		}
+
+		/// <summary>
+		/// Escapes what an XML name may not hold, so any type name can name an element or a type.
+		/// </summary>
+		private string EncodeName(string name)
+		{
+			return XmlConvert.EncodeLocalName(name);
 		}
 
 		/// <summary>
