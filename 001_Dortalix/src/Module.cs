@@ -72,23 +72,23 @@ internal class Module
     /// These are C runtime functions bound as unmanaged methods; ToCharPtr relies on calloc
     /// zero-filling its buffer to get a terminator.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "calloc")]
     [SuppressUnmanagedCodeSecurity()]
     public static extern unsafe void* calloc(uint p0, uint p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "??2@YAPAXI@Z")]
     [SuppressUnmanagedCodeSecurity()]
     public static extern unsafe void* @new(uint p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "??3@YAXPAX@Z")]
     [SuppressUnmanagedCodeSecurity()]
     public static extern unsafe void delete(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "atoi")]
     [SuppressUnmanagedCodeSecurity()]
     public static extern unsafe int atoi(sbyte* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "strrchr")]
     [SuppressUnmanagedCodeSecurity()]
     public static extern unsafe sbyte* strrchr(sbyte* p0, int p1);
 
@@ -295,6 +295,74 @@ internal class Module
         myIntPtr = new IntPtr(*(int*)h);
         gcHandle = (GCHandle)myIntPtr;
         return (IBM.Dortalix.TypeTreeHandler)gcHandle.Target;
+    }
+
+    /// <summary>
+    /// Opens the tree file named at offset 4 into offset 0 and reports the type named at offset 8
+    /// to the handler at offset 12: StartTypeTree, the walk from that type with range 1..1, then
+    /// EndTypeTree. A type that can't be found is written to the log stream at offset 32 instead.
+    /// </summary>
+    public static unsafe void ScanTypeTree(IBM.Dortalix.TypeTreeScanner* sender) {
+        sbyte* treeFile = (sbyte*)*(int*)(((int)sender) + 4);
+        void* db = OpenTypeDB(treeFile, 0);
+        *(int*)sender = (int)db;
+        ushort root = GetTypeHandle(db, GetScannerTypePath(sender));
+        if (0 == root) {
+            GetLogStreamRootTarget((System.IntPtr*)(((int)sender) + 32)).WriteLine("The type {0} can't be found in the type tree file {1}.", new string(GetScannerTypePath(sender)), new string(treeFile));
+        } else {
+            IBM.Dortalix.TypeTreeHandler handler = GetHandlerRootTarget((System.IntPtr*)(((int)sender) + 12));
+            handler.StartTypeTree();
+            ScanType(handler, db, root, 1, 1);
+            handler.EndTypeTree();
+        }
+        CloseTypeDB(db);
+    }
+
+    /// <summary>
+    /// An item is started and ended; a group is started, its components are walked, and it is
+    /// ended.
+    /// </summary>
+    private static unsafe void ScanType(IBM.Dortalix.TypeTreeHandler handler, void* db, ushort type, int min, int max) {
+        IBM.Dortalix.TypesDB.tagTypeInfo typeInfo;
+        IBM.Dortalix.TypesDB.tagComponent component;
+        GetTypeInfo(db, type, &typeInfo);
+        if (1 == *(int*)&typeInfo) {
+            IBM.Dortalix.Item item = new IBM.Dortalix.Item(db, type, min, max);
+            handler.StartItem(item);
+            handler.EndItem(item);
+            return;
+        }
+        IBM.Dortalix.Group group = new IBM.Dortalix.Group(db, type, min, max);
+        handler.StartGroup(group);
+        ushort count = GetComponentCount(db, type);
+        for (ushort i = 0; i < count; i++) {
+            GetComponent(db, type, i, &component);
+            ScanType(handler, db, (ushort)*(int*)&component, *(int*)((byte*)&component + 4), *(int*)((byte*)&component + 8));
+        }
+        handler.EndGroup(group);
+    }
+
+    /// <summary>
+    /// Dortalix map mapFile mapName inputTree inputType inputFile outputTree outputType outputFile
+    /// logFile scans the output type through a MapBuilder, which leaves the map source in mapFile.
+    /// </summary>
+    public static unsafe int Main(string[] args) {
+        if (10 == args.Length && "map" == args[0]) {
+            System.IO.StreamWriter log = new System.IO.StreamWriter(args[9]);
+            IBM.Dortalix.MapBuilder builder = new IBM.Dortalix.MapBuilder(args[2], args[1]);
+            builder.SetInputTreeFile(args[3]);
+            builder.SetInputRootPath(args[4]);
+            builder.SetInputFile(args[5]);
+            builder.SetOutputTreeFile(args[6]);
+            builder.SetOutputFile(args[8]);
+            builder.SetLogStream(log);
+            SetScannerTypePath(builder.Scanner, ToCharPtr(args[7]));
+            ScanTypeTree(builder.Scanner);
+            log.Close();
+            return 0;
+        }
+        Console.WriteLine("usage: Dortalix map <mapFile> <mapName> <inputTree> <inputType> <inputFile> <outputTree> <outputType> <outputFile> <logFile>");
+        return 1;
     }
 
     /// <summary>

@@ -62,6 +62,19 @@ namespace IBM.Dortalix
         protected bool m_IsGlobal;
         protected bool m_IsPartitioned;
 
+        /// <summary>
+        /// Fixes where the type came from and its bounds, and reads its name from the database.
+        /// </summary>
+        unsafe protected Type(void* db, ushort type, int min, int max)
+        {
+            sbyte* name = stackalloc sbyte[256];
+            m_DB = db;
+            m_HType = type;
+            m_Min = min;
+            m_Max = max;
+            m_TypeName = new string(Module.GetTypeName(db, type, name, 256));
+        }
+
         unsafe public void* DB
         {
             get
@@ -159,6 +172,16 @@ namespace IBM.Dortalix
         ItemSubClasses m_ItemSubClass;
 
         /// <summary>
+        /// The subclass is read from the type information at offset 4.
+        /// </summary>
+        public unsafe Item(void* db, ushort type, int min, int max) : base(db, type, min, max)
+        {
+            IBM.Dortalix.TypesDB.tagTypeInfo typeInfo;
+            Module.GetTypeInfo(db, type, &typeInfo);
+            m_ItemSubClass = (ItemSubClasses)(*(int*)((byte*)&typeInfo + 4));
+        }
+
+        /// <summary>
         /// Maps the subclass to an XML Schema built-in type name: Number gives integer, Text and
         /// Syntax both give string, and DateTime gives dateTime. A value outside the enum returns
         /// null, so callers must handle null.
@@ -209,6 +232,16 @@ namespace IBM.Dortalix
         }
 
         GroupSubClasses m_GroupSubClass;
+
+        /// <summary>
+        /// The subclass is read from the type information at offset 4.
+        /// </summary>
+        public unsafe Group(void* db, ushort type, int min, int max) : base(db, type, min, max)
+        {
+            IBM.Dortalix.TypesDB.tagTypeInfo typeInfo;
+            Module.GetTypeInfo(db, type, &typeInfo);
+            m_GroupSubClass = (GroupSubClasses)(*(int*)((byte*)&typeInfo + 4));
+        }
 
         public GroupSubClasses GroupSubClass
         {

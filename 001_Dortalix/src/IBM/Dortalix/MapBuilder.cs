@@ -56,6 +56,39 @@ namespace IBM.Dortalix
             }
         }
 
+        /// <summary>
+        /// Allocates the native scanner, whose handler slot at offset 12 holds this builder and
+        /// whose log slot at offset 32 is made ready for SetLogStream.
+        /// </summary>
+        public unsafe MapBuilder(string mapName, string mapPath)
+        {
+            m_mapName = mapName;
+            m_mapPath = mapPath;
+            m_mms = new Mms();
+            m_typeStack = new Stack();
+            m_mapStack = new Stack();
+            m_mapNameStack = new Stack();
+            m_choiceStack = new Stack();
+            m_Scanner = (TypeTreeScanner*)Module.@new(36);
+            Module.AssignHandlerRoot(Module.InitHandlerRoot((System.IntPtr*)(((int)m_Scanner) + 12)), this);
+            Module.InitLogStreamRoot((System.IntPtr*)(((int)m_Scanner) + 32));
+        }
+
+        /// <summary>
+        /// Opens the input tree and adds the map with its input card and its output card, whose
+        /// tree is the one that the scanner has open. Each card is named after its type.
+        /// </summary>
+        public override unsafe void StartTypeTree()
+        {
+            m_inputDB = Module.OpenTypeDB(Module.ToCharPtr(m_inputTreeFile), 0);
+            m_outputDB = Module.GetScannerDB(m_Scanner);
+            string outputType = new string(Module.GetScannerTypePath(m_Scanner));
+            m_mms.AddMap(m_mapName);
+            m_mms.AddInput(1, m_inputRootPath, m_inputTreeFile, m_inputRootPath, m_inputFile);
+            m_mms.AddOutput(1, outputType, m_outputTreeFile, outputType, m_outputFile);
+            m_mapNameStack.Push(m_mapName);
+        }
+
         public override void EndTypeTree()
         {
             m_mms.ImportFromXml(m_mapName, m_mapPath);
@@ -70,6 +103,16 @@ namespace IBM.Dortalix
         }
         public override void EndItem(Item item)
         {
+        }
+
+        public override void StartGroup(Group group)
+        {
+            m_typeStack.Push(group);
+        }
+
+        public override void EndGroup(Group group)
+        {
+            m_typeStack.Pop();
         }
 
         public void SetInputTreeFile(string inputTreeFile) {

@@ -26,6 +26,26 @@ namespace IBM.Dortalix
             m_logStream = mapBuilder.GetLogStream();
         }
 
+        /// <summary>
+        /// The object set names the item and the groups open around it, innermost first, joined
+        /// by ':'. The object rule maps it from the input type of the same name, and stays empty
+        /// where the input tree has none.
+        /// </summary>
+        public unsafe void FromItem(Item item)
+        {
+            sbyte* name = stackalloc sbyte[256];
+            m_objectSet.Append(item.TypeName);
+            foreach (Group group in m_mapBuilder.TypeStack)
+            {
+                m_objectSet.Append(':').Append(group.TypeName);
+            }
+            ushort inputType = Module.GetTypeHandle(m_mapBuilder.InputDB, Module.ToCharPtr(item.TypeName));
+            if (inputType != 0)
+            {
+                m_objectRule.Append('=').Append(new string(Module.GetTypeName(m_mapBuilder.InputDB, inputType, name, 256)));
+            }
+        }
+
         public System.Text.StringBuilder ObjectSet
         {
             get
