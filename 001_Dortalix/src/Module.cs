@@ -345,6 +345,8 @@ internal class Module
     /// <summary>
     /// Dortalix map mapFile mapName inputTree inputType inputFile outputTree outputType outputFile
     /// logFile scans the output type through a MapBuilder, which leaves the map source in mapFile.
+    /// Dortalix export treeFile typePath schemaFile logFile runs the schema exporter and prints
+    /// its result, which is also the exit code.
     /// </summary>
     public static unsafe int Main(string[] args) {
         if (10 == args.Length && "map" == args[0]) {
@@ -361,7 +363,13 @@ internal class Module
             log.Close();
             return 0;
         }
+        if (5 == args.Length && "export" == args[0]) {
+            int result = RunExportAsSchema(args[1], args[2], args[3], args[4]);
+            Console.WriteLine(result);
+            return result;
+        }
         Console.WriteLine("usage: Dortalix map <mapFile> <mapName> <inputTree> <inputType> <inputFile> <outputTree> <outputType> <outputFile> <logFile>");
+        Console.WriteLine("       Dortalix export <treeFile> <typePath> <schemaFile> <logFile>");
         return 1;
     }
 
