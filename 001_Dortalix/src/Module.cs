@@ -69,7 +69,7 @@ internal class Module
     public static extern unsafe int CloseTypeDB([InAttribute()] void* hDB);
 
     /// <summary>
-    /// These are C runtime functions bound as unmanaged methods; ToCharPtr relies on calloc
+    /// These are C runtime functions bound from msvcr80d.dll; ToCharPtr relies on calloc
     /// zero-filling its buffer to get a terminator.
     /// </summary>
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "calloc")]
