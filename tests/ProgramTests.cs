@@ -147,17 +147,19 @@ public class MapTests : ProgramTests
     }
 
     [Fact]
-    public void ASecondMapIsAClonedMap()
+    public void LaterMapsAreClonedMapsInOrder()
     {
         Mms mms = new Mms();
         mms.AddMap("First");
         mms.AddInput(1, "In", "in.tree", "In", "in.txt");
         mms.AddMap("Second");
+        mms.AddMap("Third");
 
-        Assert.Equal(2, mms.get_MapCount());
-        Assert.Equal("2", mms.m_doc.SelectSingleNode("/MMS/@mapcount").Value);
-        Assert.Equal("First", mms.m_doc.SelectSingleNode("/MMS/Map[1]/@name").Value);
-        Assert.Equal("In", mms.m_doc.SelectSingleNode("/MMS/Map[@name='Second']/Input/@name").Value);
+        Assert.Equal(3, mms.get_MapCount());
+        Assert.Equal("3", mms.m_doc.SelectSingleNode("/MMS/@mapcount").Value);
+        XmlNodeList names = mms.m_doc.SelectNodes("/MMS/Map/@name");
+        Assert.Equal(new[] { "First", "Second", "Third" }, new[] { names[0].Value, names[1].Value, names[2].Value });
+        Assert.Equal("In", mms.m_doc.SelectSingleNode("/MMS/Map[@name='Third']/Input/@name").Value);
     }
 
     [Fact]

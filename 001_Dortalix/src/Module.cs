@@ -389,7 +389,7 @@ internal class Module
         processStartInfo.CreateNoWindow = true;
         processStartInfo.UseShellExecute = false;
        
-        System.Diagnostics.Process asnCompiler = new System.Diagnostics.Process();
+        using System.Diagnostics.Process asnCompiler = new System.Diagnostics.Process();
         asnCompiler.EnableRaisingEvents = false;
         asnCompiler.StartInfo = processStartInfo;                        
         // Start throws if the executable cannot be found by name, and nothing here catches that.

@@ -30,8 +30,8 @@ namespace IBM.Dortalix
         }
 
         /// <summary>
-        /// First call: count 1, no clone; mapcount becomes 1 and Map[1] gets the name. Second call:
-        /// Map[1] is deep-copied and inserted after itself, mapcount becomes 2 and Map[2] is named.
+        /// First call: count 1, no clone; mapcount becomes 1 and Map[1] gets the name. Each later
+        /// call deep-copies Map[1] and inserts it after the last Map, so call N names Map[N].
         /// The count is raised before the edit and stays raised if the edit fails.
         /// </summary>
         public void AddMap(string mapName)
@@ -45,8 +45,8 @@ namespace IBM.Dortalix
                 {
                     // clone it
                     System.Xml.XmlNode mapNode = RootElement.SelectSingleNode("/MMS/Map[1]").CloneNode(true);                    
-                    // add map element
-                    RootElement.SelectSingleNode("/MMS").InsertAfter(mapNode, RootElement.SelectSingleNode("/MMS/Map[1]"));
+                    // add map element after the last one
+                    RootElement.SelectSingleNode("/MMS").InsertAfter(mapNode, RootElement.SelectSingleNode("/MMS/Map[last()]"));
                 }                                                                 
                 // replace the mapCount attribute in the MMS element
                 RootElement.SelectSingleNode("/MMS/@mapcount").Value = m_mapCount.ToString();
