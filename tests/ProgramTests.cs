@@ -115,6 +115,12 @@ public class SchemaExportTests : ProgramTests
     }
 
     [Fact]
+    public void ANameThatIsNoXmlNameIsEscapedOnce()
+    {
+        Assert.Equal("_x0031_st", Export("group Root sequence 1st\nitem 1st text\n", "//xs:sequence/xs:element/@name")[0].Value);
+    }
+
+    [Fact]
     public void ATypeNotInTheTreeIsLoggedAndNoSchemaIsWritten()
     {
         var (code, output) = Run("dtxxsdexport.exe", Write("t.tree", "item Root text\n"), "Nope", In("t.xsd"), In("t.log"));

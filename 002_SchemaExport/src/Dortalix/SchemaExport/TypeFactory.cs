@@ -22,7 +22,7 @@ namespace Dortalix.SchemaExport
 		/// else returns null without caching.
 		/// </summary>
 		public unsafe Type Create(void* db, ushort type, int min, int max, ushort typeClass) {
-			if (type > this.m_Capacity) {
+			if (type >= this.m_Capacity) {
 				return null;
 			}
 			Type type2 = this.m_TypeList[(int)type];

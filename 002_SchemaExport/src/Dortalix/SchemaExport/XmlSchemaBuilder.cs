@@ -365,7 +365,7 @@ namespace Dortalix.SchemaExport
 					switch(type.ItemSubClass)
 					{
 						case Item.ItemSubClasses.SubClass_Number:
-							CreateNumericalType(type, schemaType);
+							CreateNumericalType(type, schemaType, baseTypeName);
 							break;
 						case Item.ItemSubClasses.SubClass_Text:
 						case Item.ItemSubClasses.SubClass_Syntax:
@@ -391,12 +391,12 @@ namespace Dortalix.SchemaExport
 		}
 
 		/// <summary>
-		/// Only fixes xs:integer as the base; no facets are added here.
+		/// Only fixes the item's built-in type as the base; no facets are added here.
 		/// </summary>
-		private void CreateNumericalType(Item type, XmlSchemaSimpleType schemaType)
+		private void CreateNumericalType(Item type, XmlSchemaSimpleType schemaType, XmlQualifiedName baseTypeName)
 		{
 			XmlSchemaSimpleTypeRestriction restriction = new XmlSchemaSimpleTypeRestriction();
-			restriction.BaseTypeName = new XmlQualifiedName("integer", "http://www.w3.org/2001/XMLSchema");
+			restriction.BaseTypeName = baseTypeName;
 
 			schemaType.Content = restriction;
 		}
@@ -487,11 +487,12 @@ namespace Dortalix.SchemaExport
 				{
 					XmlQualifiedName schemaTypeName = new XmlQualifiedName(EncodeName(typeName), typeNamespace);
 					// A built-in XSD type with facets is replaced by a derived simple type,
-					// referenced by its unqualified name.
+					// referenced by its unqualified name; the built-in type stays if that one can't
+					// be built.
 					if(typeNamespace.Equals("http://www.w3.org/2001/XMLSchema") && type.HasFacets)
 						{
 							XmlSchemaSimpleType schemaType = CreateSimpleType((Item)type, schemaTypeName);
-							element.SchemaTypeName = new XmlQualifiedName(schemaType.Name);
+							element.SchemaTypeName = schemaType != null ? new XmlQualifiedName(schemaType.Name) : schemaTypeName;
 						}
 					else
 							element.SchemaTypeName = schemaTypeName;
@@ -509,15 +510,16 @@ namespace Dortalix.SchemaExport
 
 		/// <summary>
 		/// Escapes what an XML name may not hold, so any type name can name an element or a type.
+		/// A name that is already escaped comes back as it is.
 		/// </summary>
 		private string EncodeName(string name)
 		{
-			return XmlConvert.EncodeLocalName(name);
+			return XmlConvert.EncodeLocalName(XmlConvert.DecodeName(name));
 		}
 
 		/// <summary>
 		/// Checks only the direct element children of the top particle, comparing their names with
-		/// the unencoded name. On a clash it appends the id: Amount with id 12 becomes Amount12.
+		/// the encoded name. On a clash it appends the id: Amount with id 12 becomes Amount12.
 		/// </summary>
 		private string CreateUniqueName(string name, string id)
 		{
@@ -542,7 +544,7 @@ namespace Dortalix.SchemaExport
 					{
 						XmlSchemaElement tempElement = (XmlSchemaElement)e.Current;
 						if(tempElement.Name != null && tempElement.Name.Length != 0 
-							&& tempElement.Name.CompareTo(name) == 0)
+							&& tempElement.Name.CompareTo(EncodeName(name)) == 0)
 						{
 							{
 								return EncodeName(name) + id;
