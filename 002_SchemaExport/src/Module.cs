@@ -66,79 +66,78 @@ internal partial class Module {
 	/// owns.
 	/// </summary>
 	public static unsafe sbyte* ToCharPtr(string input) {
-		sbyte* ptr;
-		sbyte* ptr2 = null;
+		sbyte* cursor;
+		sbyte* buffer = null;
 		// A null or empty string yields a null pointer, not a pointer to an empty string.
 		if (input != null && input.Length != 0) {
 			// calloc zero-fills Length + 1 bytes, so the last byte is already the terminator; "ab"
 			// becomes the three bytes 'a', 'b', 0.
-			ptr2 = (sbyte*)calloc((uint)(input.Length + 1), 1u);
+			buffer = (sbyte*)calloc((uint)(input.Length + 1), 1u);
 			IEnumerator enumerator = input.GetEnumerator();
 			if (enumerator.MoveNext()) {
-				ptr = ptr2;
+				cursor = buffer;
 				// Each char is narrowed to its low 8 bits, so characters above 255 do not survive
 				// the copy.
 				do {
-					*(ptr++) = (sbyte)((char)enumerator.Current);
+					*(cursor++) = (sbyte)((char)enumerator.Current);
 				}
 				while (enumerator.MoveNext());
 			}
 		}
-		return ptr2;
+		return buffer;
 	}
 
 	/// <summary>
 	/// Only the pointer is stored, so the buffer must stay allocated for as long as the scanner may
 	/// read the tree-file field.
 	/// </summary>
-	public static unsafe void SetScannerTreeFile(Dortalix.SchemaExport.TypeTreeScanner* r, sbyte* value) {
-		*(int*)((byte*)r + 4) = (int)value;
+	public static unsafe void SetScannerTreeFile(Dortalix.SchemaExport.TypeTreeScanner* scanner, sbyte* value) {
+		*(int*)((byte*)scanner + 4) = (int)value;
 	}
 
-	public static unsafe void SetScannerRootName(Dortalix.SchemaExport.TypeTreeScanner* r, sbyte* value) {
-		*(int*)((byte*)r + 8) = (int)value;
+	public static unsafe void SetScannerRootName(Dortalix.SchemaExport.TypeTreeScanner* scanner, sbyte* value) {
+		*(int*)((byte*)scanner + 8) = (int)value;
 	}
 
 	/// <summary>
-	/// Gives t a second GCHandle to the scanner's root type instead of sharing the slot at offset
-	/// 12, so t must later be released with FreeTypeRoot on its own.
+	/// Gives root a second GCHandle to the scanner's root type instead of sharing the slot at
+	/// offset 12, so root must later be released with FreeTypeRoot on its own.
 	/// </summary>
-	public static unsafe TypeRoot* GetScannerRoot(Dortalix.SchemaExport.TypeTreeScanner* r, TypeRoot* t) {
-		CopyTypeRoot(t, (TypeRoot*)((byte*)r + 12));
-		return t;
+	public static unsafe TypeRoot* GetScannerRoot(Dortalix.SchemaExport.TypeTreeScanner* scanner, TypeRoot* root) {
+		CopyTypeRoot(root, (TypeRoot*)((byte*)scanner + 12));
+		return root;
 	}
 
-	public static unsafe void SetScannerLogStream(Dortalix.SchemaExport.TypeTreeScanner* r, StreamWriter value) {
+	public static unsafe void SetScannerLogStream(Dortalix.SchemaExport.TypeTreeScanner* scanner, StreamWriter value) {
 		// Retargets the handle already stored at offset 28 without allocating one, so that slot
 		// must hold a live handle before this is called.
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)((byte*)r + 28));
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = value;
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)((byte*)scanner + 28));
+		handle.Target = value;
 	}
 
 	/// <summary>
-	/// Bit 0 of t decides whether the scanner's memory is released after DestroyScanner runs; the
+	/// Bit 0 of flags decides whether the scanner's memory is released after DestroyScanner runs; the
 	/// pointer is returned either way and is no longer usable once bit 0 was set.
 	/// </summary>
-	public static unsafe void* DeleteScanner(Dortalix.SchemaExport.TypeTreeScanner* r, uint t) {
-		DestroyScanner(r);
-		if ((t & 1u) != 0) {
-			delete(r);
+	public static unsafe void* DeleteScanner(Dortalix.SchemaExport.TypeTreeScanner* scanner, uint flags) {
+		DestroyScanner(scanner);
+		if ((flags & 1u) != 0) {
+			delete(scanner);
 		}
-		return r;
+		return scanner;
 	}
 
 	/// <summary>
 	/// Frees the handle slots and closes the database that the scan opened.
 	/// </summary>
-	public static unsafe void DestroyScanner(Dortalix.SchemaExport.TypeTreeScanner* r) {
-		FreeTypeRoot((TypeRoot*)((byte*)r + 12));
-		FreeStackRoot((StackRoot*)((byte*)r + 16));
-		FreeParserRoot((ParserRoot*)((byte*)r + 20));
-		FreeFactoryRoot((FactoryRoot*)((byte*)r + 24));
-		FreeWriterRoot((WriterRoot*)((byte*)r + 28));
-		if (*(int*)r != 0) {
-			CloseTypeDB((void*)*(int*)r);
+	public static unsafe void DestroyScanner(Dortalix.SchemaExport.TypeTreeScanner* scanner) {
+		FreeTypeRoot((TypeRoot*)((byte*)scanner + 12));
+		FreeStackRoot((StackRoot*)((byte*)scanner + 16));
+		FreeParserRoot((ParserRoot*)((byte*)scanner + 20));
+		FreeFactoryRoot((FactoryRoot*)((byte*)scanner + 24));
+		FreeWriterRoot((WriterRoot*)((byte*)scanner + 28));
+		if (*(int*)scanner != 0) {
+			CloseTypeDB((void*)*(int*)scanner);
 		}
 	}
 
@@ -148,12 +147,12 @@ internal partial class Module {
 	/// the file can't be read or the type isn't in it, the log stream at offset 28 says so and
 	/// false is returned.
 	/// </summary>
-	public static unsafe bool ScanTypeTree(Dortalix.SchemaExport.TypeTreeScanner* r) {
-		StreamWriter log = GetWriterRoot((WriterRoot*)((byte*)r + 28));
-		sbyte* treeFile = (sbyte*)*(int*)((byte*)r + 4);
-		sbyte* rootName = (sbyte*)*(int*)((byte*)r + 8);
+	public static unsafe bool ScanTypeTree(Dortalix.SchemaExport.TypeTreeScanner* scanner) {
+		StreamWriter log = GetWriterRoot((WriterRoot*)((byte*)scanner + 28));
+		sbyte* treeFile = (sbyte*)*(int*)((byte*)scanner + 4);
+		sbyte* rootName = (sbyte*)*(int*)((byte*)scanner + 8);
 		void* db = OpenTypeDB(treeFile, 0);
-		*(int*)r = (int)db;
+		*(int*)scanner = (int)db;
 		if (db == null) {
 			log.WriteLine("The type tree file {0} can't be read.", new string(treeFile));
 			return false;
@@ -163,9 +162,9 @@ internal partial class Module {
 			log.WriteLine("The type {0} is not in the type tree file {1}.", new string(rootName), new string(treeFile));
 			return false;
 		}
-		SetFactoryRoot((FactoryRoot*)((byte*)r + 24), new Dortalix.SchemaExport.TypeFactory(GetMaxHType(db) + 1));
-		SetStackRoot((StackRoot*)((byte*)r + 16), new Stack());
-		ScanType(r, root, 1, 1);
+		SetFactoryRoot((FactoryRoot*)((byte*)scanner + 24), new Dortalix.SchemaExport.TypeFactory(GetMaxHType(db) + 1));
+		SetStackRoot((StackRoot*)((byte*)scanner + 16), new Stack());
+		ScanType(scanner, root, 1, 1);
 		return true;
 	}
 
@@ -174,32 +173,32 @@ internal partial class Module {
 	/// a group that the factory hands out again comes back global and is added without its
 	/// components, which its first place already holds.
 	/// </summary>
-	public static unsafe void ScanType(Dortalix.SchemaExport.TypeTreeScanner* r, ushort type, int min, int max) {
-		void* db = (void*)*(int*)r;
+	public static unsafe void ScanType(Dortalix.SchemaExport.TypeTreeScanner* scanner, ushort type, int min, int max) {
+		void* db = (void*)*(int*)scanner;
 		tagTypeInfo typeInfo;
 		tagComponent component;
 		GetTypeInfo(db, type, &typeInfo);
 		if (*(int*)&typeInfo == 1) {
-			AddScannerItem(r, type, min, max);
+			AddScannerItem(scanner, type, min, max);
 			return;
 		}
-		Dortalix.SchemaExport.Group group = (Dortalix.SchemaExport.Group)GetFactoryRoot((FactoryRoot*)((byte*)r + 24)).Create(db, type, min, max, 2);
-		if (GetTypeRoot((TypeRoot*)((byte*)r + 12)) == null) {
-			SetTypeRoot((TypeRoot*)((byte*)r + 12), group);
+		Dortalix.SchemaExport.Group group = (Dortalix.SchemaExport.Group)GetFactoryRoot((FactoryRoot*)((byte*)scanner + 24)).Create(db, type, min, max, 2);
+		if (GetTypeRoot((TypeRoot*)((byte*)scanner + 12)) == null) {
+			SetTypeRoot((TypeRoot*)((byte*)scanner + 12), group);
 		}
-		Dortalix.SchemaExport.Group parent = PeekScannerGroup(r);
+		Dortalix.SchemaExport.Group parent = PeekScannerGroup(scanner);
 		if (parent != null) {
 			parent.Components.Add(group);
 		}
 		if (group.IsGlobal) {
 			return;
 		}
-		Stack stack = GetStackRoot((StackRoot*)((byte*)r + 16));
+		Stack stack = GetStackRoot((StackRoot*)((byte*)scanner + 16));
 		stack.Push(group);
 		ushort count = GetComponentCount(db, type);
 		for (ushort i = 0; i < count; i++) {
 			GetComponent(db, type, i, &component);
-			ScanType(r, (ushort)*(int*)&component, *(int*)((byte*)&component + 4), *(int*)((byte*)&component + 8));
+			ScanType(scanner, (ushort)*(int*)&component, *(int*)((byte*)&component + 4), *(int*)((byte*)&component + 8));
 		}
 		stack.Pop();
 	}
@@ -214,20 +213,20 @@ internal partial class Module {
 			return 1;
 		}
 		StreamWriter log = new StreamWriter(args[3]);
-		Dortalix.SchemaExport.TypeTreeScanner* r = (Dortalix.SchemaExport.TypeTreeScanner*)@new(32u);
-		InitTypeRoot((TypeRoot*)((byte*)r + 12));
-		InitStackRoot((StackRoot*)((byte*)r + 16));
-		InitParserRoot((ParserRoot*)((byte*)r + 20));
-		InitFactoryRoot((FactoryRoot*)((byte*)r + 24));
-		SetWriterRoot(InitWriterRoot((WriterRoot*)((byte*)r + 28)), log);
-		SetScannerTreeFile(r, ToCharPtr(args[0]));
-		SetScannerRootName(r, ToCharPtr(args[1]));
+		Dortalix.SchemaExport.TypeTreeScanner* scanner = (Dortalix.SchemaExport.TypeTreeScanner*)@new(32u);
+		InitTypeRoot((TypeRoot*)((byte*)scanner + 12));
+		InitStackRoot((StackRoot*)((byte*)scanner + 16));
+		InitParserRoot((ParserRoot*)((byte*)scanner + 20));
+		InitFactoryRoot((FactoryRoot*)((byte*)scanner + 24));
+		SetWriterRoot(InitWriterRoot((WriterRoot*)((byte*)scanner + 28)), log);
+		SetScannerTreeFile(scanner, ToCharPtr(args[0]));
+		SetScannerRootName(scanner, ToCharPtr(args[1]));
 		int result = 1;
-		if (ScanTypeTree(r)) {
-			Dortalix.SchemaExport.Type root = GetTypeRoot((TypeRoot*)((byte*)r + 12));
-			PrintTypeTree(r, root, 0);
-			Dortalix.SchemaExport.TypeTreeParser parser = new Dortalix.SchemaExport.TypeTreeParser(r);
-			SetParserRoot((ParserRoot*)((byte*)r + 20), parser);
+		if (ScanTypeTree(scanner)) {
+			Dortalix.SchemaExport.Type root = GetTypeRoot((TypeRoot*)((byte*)scanner + 12));
+			PrintTypeTree(scanner, root, 0);
+			Dortalix.SchemaExport.TypeTreeParser parser = new Dortalix.SchemaExport.TypeTreeParser(scanner);
+			SetParserRoot((ParserRoot*)((byte*)scanner + 20), parser);
 			parser.StartTypeTree();
 			if (root is Dortalix.SchemaExport.Group) {
 				parser.StartGroup((Dortalix.SchemaExport.Group)root);
@@ -240,51 +239,48 @@ internal partial class Module {
 			}
 			result = 0;
 		}
-		DeleteScanner(r, 1u);
+		DeleteScanner(scanner, 1u);
 		log.Close();
 		return result;
 	}
 
 	/// <summary>
-	/// The copy is a new, independent handle to the same parser, so freeing r leaves t valid and
-	/// each one has to be freed separately.
+	/// The copy is a new, independent handle to the same parser, so freeing source leaves root
+	/// valid and each one has to be freed separately.
 	/// </summary>
-	public static unsafe ParserRoot* CopyParserRoot(ParserRoot* t, ParserRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = GCHandle.Alloc(gCHandle.Target);
-		*(int*)t = (int)(IntPtr)gCHandle2;
-		return t;
+	public static unsafe ParserRoot* CopyParserRoot(ParserRoot* root, ParserRoot* source) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)source);
+		GCHandle copy = GCHandle.Alloc(handle.Target);
+		*(int*)root = (int)(IntPtr)copy;
+		return root;
 	}
 
-	public static unsafe TypeRoot* CopyTypeRoot(TypeRoot* t, TypeRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = GCHandle.Alloc(gCHandle.Target);
-		*(int*)t = (int)(IntPtr)gCHandle2;
-		return t;
+	public static unsafe TypeRoot* CopyTypeRoot(TypeRoot* root, TypeRoot* source) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)source);
+		GCHandle copy = GCHandle.Alloc(handle.Target);
+		*(int*)root = (int)(IntPtr)copy;
+		return root;
 	}
 
 	/// <summary>
 	/// Zeroing the slot after Free marks it as released; it must go through InitTypeRoot again
 	/// before any other call uses it.
 	/// </summary>
-	public static unsafe void FreeTypeRoot(TypeRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Free();
-		*(int*)r = 0;
+	public static unsafe void FreeTypeRoot(TypeRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Free();
+		*(int*)root = 0;
 	}
 
-	public static unsafe Dortalix.SchemaExport.Type GetTypeRoot(TypeRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Dortalix.SchemaExport.Type)gCHandle2.Target;
+	public static unsafe Dortalix.SchemaExport.Type GetTypeRoot(TypeRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Dortalix.SchemaExport.Type)handle.Target;
 	}
 
-	public static unsafe WriterRoot* SetWriterRoot(WriterRoot* r, StreamWriter t) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = t;
-		return r;
+	public static unsafe WriterRoot* SetWriterRoot(WriterRoot* root, StreamWriter target) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Target = target;
+		return root;
 	}
 
 	/// <summary>
@@ -292,37 +288,32 @@ internal partial class Module {
 	/// sibling of the first subtype.
 	/// </summary>
 	public static unsafe ushort GetSubType(void* hDB, ushort type, ushort index) {
-		ushort num = GetFirstSubType(hDB, type);
+		ushort subType = GetFirstSubType(hDB, type);
 		if (index == 0) {
-			return num;
+			return subType;
 		}
 		do {
-			num = GetNextSiblingType(hDB, num);
+			subType = GetNextSiblingType(hDB, subType);
 			// A zero handle means the chain ended before the index was reached, and that zero is
 			// returned.
-			if (num == 0) {
+			if (subType == 0) {
 				break;
 			}
 			index -= 1;
 		}
 		while (index != 0);
-		return num;
+		return subType;
 	}
 
 	/// <summary>
 	/// Returns the group at the top of the stack held at offset 16, or null when no stack has been
 	/// set or the stack is empty.
 	/// </summary>
-	public static unsafe Dortalix.SchemaExport.Group PeekScannerGroup(Dortalix.SchemaExport.TypeTreeScanner* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)((byte*)r + 16));
-		GCHandle gCHandle2 = gCHandle;
-		if (gCHandle2.Target != null) {
-			GCHandle gCHandle3 = (GCHandle)new IntPtr(*(int*)((byte*)r + 16));
-			GCHandle gCHandle4 = gCHandle3;
-			if (((Stack)gCHandle4.Target).Count != 0) {
-				GCHandle gCHandle5 = (GCHandle)new IntPtr(*(int*)((byte*)r + 16));
-				GCHandle gCHandle6 = gCHandle5;
-				return (Dortalix.SchemaExport.Group)((Stack)gCHandle6.Target).Peek();
+	public static unsafe Dortalix.SchemaExport.Group PeekScannerGroup(Dortalix.SchemaExport.TypeTreeScanner* scanner) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)((byte*)scanner + 16));
+		if (handle.Target != null) {
+			if (((Stack)handle.Target).Count != 0) {
+				return (Dortalix.SchemaExport.Group)((Stack)handle.Target).Peek();
 			}
 		}
 		return null;
@@ -333,23 +324,19 @@ internal partial class Module {
 	/// when no root exists yet. It then appends the item to the group currently on top of the
 	/// stack.
 	/// </summary>
-	public static unsafe void AddScannerItem(Dortalix.SchemaExport.TypeTreeScanner* r, ushort type, int min, int max) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)((byte*)r + 24));
-		GCHandle gCHandle2 = gCHandle;
+	public static unsafe void AddScannerItem(Dortalix.SchemaExport.TypeTreeScanner* scanner, ushort type, int min, int max) {
+		GCHandle factory = (GCHandle)new IntPtr(*(int*)((byte*)scanner + 24));
 		// Type class 1 asks the factory for an Item. A handle the factory has already built
 		// returns the same object, now marked global.
-		Dortalix.SchemaExport.Item item = (Dortalix.SchemaExport.Item)((Dortalix.SchemaExport.TypeFactory)gCHandle2.Target).Create((void*)*(int*)r, type, min, max, 1);
-		GCHandle gCHandle3 = (GCHandle)new IntPtr(*(int*)((byte*)r + 12));
-		GCHandle gCHandle4 = gCHandle3;
+		Dortalix.SchemaExport.Item item = (Dortalix.SchemaExport.Item)((Dortalix.SchemaExport.TypeFactory)factory.Target).Create((void*)*(int*)scanner, type, min, max, 1);
+		GCHandle root = (GCHandle)new IntPtr(*(int*)((byte*)scanner + 12));
 		// Only the first item added while the root slot is empty becomes the root; later items
 		// leave it unchanged.
-		if (gCHandle4.Target == null) {
-			GCHandle gCHandle5 = (GCHandle)new IntPtr(*(int*)((byte*)r + 12));
-			GCHandle gCHandle6 = gCHandle5;
-			gCHandle6.Target = item;
+		if (root.Target == null) {
+			root.Target = item;
 		}
 		// With an empty stack the item is not attached to any group.
-		Dortalix.SchemaExport.Group group = PeekScannerGroup(r);
+		Dortalix.SchemaExport.Group group = PeekScannerGroup(scanner);
 		if (group != null) {
 			group.Components.Add(item);
 		}
@@ -359,38 +346,38 @@ internal partial class Module {
 	/// Writes the tree depth-first to the console, two spaces per level. The checks use exact type
 	/// equality, so subclasses of Group or Item are skipped.
 	/// </summary>
-	public static unsafe void PrintTypeTree(Dortalix.SchemaExport.TypeTreeScanner* r, Dortalix.SchemaExport.Type type, int level) {
+	public static unsafe void PrintTypeTree(Dortalix.SchemaExport.TypeTreeScanner* scanner, Dortalix.SchemaExport.Type type, int level) {
 		if (type.GetType().Equals(typeof(Dortalix.SchemaExport.Group))) {
 			Dortalix.SchemaExport.Group group = (Dortalix.SchemaExport.Group)type;
 			// The level goes up before indenting, so a call with level 0 prints the root with two
 			// spaces and its direct children with four.
 			level++;
 			if (0 < level) {
-				uint num3 = (uint)level;
+				uint indent = (uint)level;
 				do {
 					Console.Write("  ");
-					num3--;
+					indent--;
 				}
-				while (num3 > 0);
+				while (indent > 0);
 			}
 			Console.WriteLine(group.TypeName);
-			int num4 = 0;
+			int index = 0;
 			if (0 < group.Components.Count) {
 				do {
-					PrintTypeTree(r, (Dortalix.SchemaExport.Type)group.Components[num4], level);
-					num4++;
+					PrintTypeTree(scanner, (Dortalix.SchemaExport.Type)group.Components[index], level);
+					index++;
 				}
-				while (num4 < group.Components.Count);
+				while (index < group.Components.Count);
 			}
 		} else if (type.GetType().Equals(typeof(Dortalix.SchemaExport.Item))) {
 			level++;
 			if (0 < level) {
-				uint num5 = (uint)level;
+				uint indent = (uint)level;
 				do {
 					Console.Write("  ");
-					num5--;
+					indent--;
 				}
-				while (num5 > 0);
+				while (indent > 0);
 			}
 			Console.WriteLine(type.TypeName);
 		}
@@ -400,132 +387,118 @@ internal partial class Module {
 	/// Allocates a handle whose target is null, so GetParserRoot returns null until SetParserRoot
 	/// is called.
 	/// </summary>
-	public static unsafe ParserRoot* InitParserRoot(ParserRoot* r) {
-		GCHandle gCHandle = GCHandle.Alloc(null);
-		*(int*)r = (int)(IntPtr)gCHandle;
-		return r;
+	public static unsafe ParserRoot* InitParserRoot(ParserRoot* root) {
+		GCHandle handle = GCHandle.Alloc(null);
+		*(int*)root = (int)(IntPtr)handle;
+		return root;
 	}
 
-	public static unsafe void FreeParserRoot(ParserRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Free();
-		*(int*)r = 0;
+	public static unsafe void FreeParserRoot(ParserRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Free();
+		*(int*)root = 0;
 	}
 
-	public static unsafe ParserRoot* SetParserRoot(ParserRoot* r, Dortalix.SchemaExport.TypeTreeParser t) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = t;
-		return r;
+	public static unsafe ParserRoot* SetParserRoot(ParserRoot* root, Dortalix.SchemaExport.TypeTreeParser target) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Target = target;
+		return root;
 	}
 
-	public static unsafe Dortalix.SchemaExport.TypeTreeParser GetParserRoot(ParserRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Dortalix.SchemaExport.TypeTreeParser)gCHandle2.Target;
+	public static unsafe Dortalix.SchemaExport.TypeTreeParser GetParserRoot(ParserRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Dortalix.SchemaExport.TypeTreeParser)handle.Target;
 	}
 
 	/// <summary>
 	/// Reads the same handle as GetParserRoot and behaves identically.
 	/// </summary>
-	public static unsafe Dortalix.SchemaExport.TypeTreeParser AccessParserRoot(ParserRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Dortalix.SchemaExport.TypeTreeParser)gCHandle2.Target;
+	public static unsafe Dortalix.SchemaExport.TypeTreeParser AccessParserRoot(ParserRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Dortalix.SchemaExport.TypeTreeParser)handle.Target;
 	}
 
-	public static unsafe TypeRoot* InitTypeRoot(TypeRoot* r) {
-		GCHandle gCHandle = GCHandle.Alloc(null);
-		*(int*)r = (int)(IntPtr)gCHandle;
-		return r;
+	public static unsafe TypeRoot* InitTypeRoot(TypeRoot* root) {
+		GCHandle handle = GCHandle.Alloc(null);
+		*(int*)root = (int)(IntPtr)handle;
+		return root;
 	}
 
-	public static unsafe TypeRoot* SetTypeRoot(TypeRoot* r, Dortalix.SchemaExport.Type t) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = t;
-		return r;
+	public static unsafe TypeRoot* SetTypeRoot(TypeRoot* root, Dortalix.SchemaExport.Type target) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Target = target;
+		return root;
 	}
 
 	/// <summary>
 	/// Follows the same Init/Set/Get/Free lifecycle as the parser and type slots, here holding the
 	/// Stack that PeekScannerGroup reads.
 	/// </summary>
-	public static unsafe StackRoot* InitStackRoot(StackRoot* r) {
-		GCHandle gCHandle = GCHandle.Alloc(null);
-		*(int*)r = (int)(IntPtr)gCHandle;
-		return r;
+	public static unsafe StackRoot* InitStackRoot(StackRoot* root) {
+		GCHandle handle = GCHandle.Alloc(null);
+		*(int*)root = (int)(IntPtr)handle;
+		return root;
 	}
 
-	public static unsafe void FreeStackRoot(StackRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Free();
-		*(int*)r = 0;
+	public static unsafe void FreeStackRoot(StackRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Free();
+		*(int*)root = 0;
 	}
 
-	public static unsafe StackRoot* SetStackRoot(StackRoot* r, Stack t) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = t;
-		return r;
+	public static unsafe StackRoot* SetStackRoot(StackRoot* root, Stack target) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Target = target;
+		return root;
 	}
 
-	public static unsafe Stack GetStackRoot(StackRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Stack)gCHandle2.Target;
+	public static unsafe Stack GetStackRoot(StackRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Stack)handle.Target;
 	}
 
-	public static unsafe Stack AccessStackRoot(StackRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Stack)gCHandle2.Target;
+	public static unsafe Stack AccessStackRoot(StackRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Stack)handle.Target;
 	}
 
-	public static unsafe FactoryRoot* InitFactoryRoot(FactoryRoot* r) {
-		GCHandle gCHandle = GCHandle.Alloc(null);
-		*(int*)r = (int)(IntPtr)gCHandle;
-		return r;
+	public static unsafe FactoryRoot* InitFactoryRoot(FactoryRoot* root) {
+		GCHandle handle = GCHandle.Alloc(null);
+		*(int*)root = (int)(IntPtr)handle;
+		return root;
 	}
 
-	public static unsafe void FreeFactoryRoot(FactoryRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Free();
-		*(int*)r = 0;
+	public static unsafe void FreeFactoryRoot(FactoryRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Free();
+		*(int*)root = 0;
 	}
 
-	public static unsafe FactoryRoot* SetFactoryRoot(FactoryRoot* r, Dortalix.SchemaExport.TypeFactory t) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Target = t;
-		return r;
+	public static unsafe FactoryRoot* SetFactoryRoot(FactoryRoot* root, Dortalix.SchemaExport.TypeFactory target) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Target = target;
+		return root;
 	}
 
-	public static unsafe Dortalix.SchemaExport.TypeFactory GetFactoryRoot(FactoryRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (Dortalix.SchemaExport.TypeFactory)gCHandle2.Target;
+	public static unsafe Dortalix.SchemaExport.TypeFactory GetFactoryRoot(FactoryRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (Dortalix.SchemaExport.TypeFactory)handle.Target;
 	}
 
-	public static unsafe WriterRoot* InitWriterRoot(WriterRoot* r) {
-		GCHandle gCHandle = GCHandle.Alloc(null);
-		*(int*)r = (int)(IntPtr)gCHandle;
-		return r;
+	public static unsafe WriterRoot* InitWriterRoot(WriterRoot* root) {
+		GCHandle handle = GCHandle.Alloc(null);
+		*(int*)root = (int)(IntPtr)handle;
+		return root;
 	}
 
-	public static unsafe void FreeWriterRoot(WriterRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		gCHandle2.Free();
-		*(int*)r = 0;
+	public static unsafe void FreeWriterRoot(WriterRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		handle.Free();
+		*(int*)root = 0;
 	}
 
-	public static unsafe StreamWriter GetWriterRoot(WriterRoot* r) {
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)r);
-		GCHandle gCHandle2 = gCHandle;
-		return (StreamWriter)gCHandle2.Target;
+	public static unsafe StreamWriter GetWriterRoot(WriterRoot* root) {
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+		return (StreamWriter)handle.Target;
 	}
 }
