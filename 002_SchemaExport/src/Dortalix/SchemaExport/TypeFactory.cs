@@ -25,23 +25,23 @@ namespace Dortalix.SchemaExport
 			if (type >= this.m_Capacity) {
 				return null;
 			}
-			Type type2 = this.m_TypeList[(int)type];
-			if (type2 != null) {
-				type2.IsGlobal = true;
-				return type2;
+			Type node = this.m_TypeList[type];
+			if (node != null) {
+				node.IsGlobal = true;
+				return node;
 			}
 			switch (typeClass) {
 			case 1:
-				type2 = new Item(db, type, min, max);
+				node = new Item(db, type, min, max);
 				break;
 			case 2:
-				type2 = new Group(db, type, min, max);
+				node = new Group(db, type, min, max);
 				break;
 			default:
 				return null;
 			}
-			this.m_TypeList[(int)type] = type2;
-			return type2;
+			this.m_TypeList[type] = node;
+			return node;
 		}
 	}
 }

@@ -6,18 +6,18 @@ namespace Dortalix.SchemaExport
 {
 	public abstract class TypeTreeHandler
 	{
-		public abstract void EndGroup(Group __unnamed000);
+		public abstract void EndGroup(Group group);
 
-		public abstract void EndItem(Item __unnamed000);
+		public abstract void EndItem(Item item);
 
 		public abstract void EndTypeTree();
 
 		/// <summary>
 		/// A group's children are reported between its StartGroup and EndGroup calls.
 		/// </summary>
-		public abstract void StartGroup(Group __unnamed000);
+		public abstract void StartGroup(Group group);
 
-		public abstract void StartItem(Item __unnamed000);
+		public abstract void StartItem(Item item);
 
 		public abstract void StartTypeTree();
 	}

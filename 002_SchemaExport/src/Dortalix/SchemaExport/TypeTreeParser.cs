@@ -55,17 +55,17 @@ namespace Dortalix.SchemaExport
 			this.m_SchemaBuilder.StartGroup(group);
 			if (!group.WasVisited) {
 				group.WasVisited = true;
-				int num = 0;
+				int index = 0;
 				if (0 < group.Components.Count) {
 					do {
-						if (group.Components[num].GetType().Equals(typeof(Group))) {
-							this.StartGroup((Group)group.Components[num]);
-						} else if (group.Components[num].GetType().Equals(typeof(Item))) {
-							this.StartItem((Item)group.Components[num]);
+						if (group.Components[index].GetType().Equals(typeof(Group))) {
+							this.StartGroup((Group)group.Components[index]);
+						} else if (group.Components[index].GetType().Equals(typeof(Item))) {
+							this.StartItem((Item)group.Components[index]);
 						}
-						num++;
+						index++;
 					}
-					while (num < group.Components.Count);
+					while (index < group.Components.Count);
 				}
 			}
 			// StartGroup closes the group itself, so a caller must not call EndGroup again for the
@@ -98,9 +98,8 @@ namespace Dortalix.SchemaExport
 		public unsafe void SetLogStream(StreamWriter logStream) {
 			this.m_LogStream = logStream;
 			if (this.m_Scanner != null) {
-				GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)((byte*)this.m_Scanner + 28));
-				GCHandle gCHandle2 = gCHandle;
-				gCHandle2.Target = logStream;
+				GCHandle handle = (GCHandle)new IntPtr(*(int*)((byte*)this.m_Scanner + 28));
+				handle.Target = logStream;
 			}
 		}
 

@@ -247,7 +247,7 @@ namespace Dortalix.SchemaExport
 							// The definition element gets no cardinality, because the occurrence
 							// limits belong on the referencing element created next.
 							element = CreateElement(item, item.TypeName + "_" + hType.ToString(), null, item.GetItemType() 
-								, "http://www.w3.org/2001/XMLSchema", item.HType.ToString(), false); 
+								, XmlSchema.Namespace, item.HType.ToString(), false); 
 							m_Schema.Items.Add(element);
 					
 							m_GlobalTypes.Add(item.HType.ToString());
@@ -265,7 +265,7 @@ namespace Dortalix.SchemaExport
 						// CreateElement swaps in a restricted simple type when the item has
 						// facets.
 						element = CreateElement(item, CreateUniqueName(item.TypeName, hType.ToString()), null, item.GetItemType() 
-							, "http://www.w3.org/2001/XMLSchema", item.HType.ToString(), true);
+							, XmlSchema.Namespace, item.HType.ToString(), true);
 					}
 
 					//add the element
@@ -407,7 +407,7 @@ namespace Dortalix.SchemaExport
 		private unsafe void CreateStringType(Item type, XmlSchemaSimpleType schemaType)
 		{
 			XmlSchemaSimpleTypeRestriction restriction = new XmlSchemaSimpleTypeRestriction();
-			restriction.BaseTypeName = new XmlQualifiedName("string", "http://www.w3.org/2001/XMLSchema");
+			restriction.BaseTypeName = new XmlQualifiedName("string", XmlSchema.Namespace);
 
 			for(int i = 0; i < type.RestrictionCount; i++)
 			{
@@ -423,7 +423,7 @@ namespace Dortalix.SchemaExport
 		{
 			XmlSchemaSimpleTypeRestriction restriction = new XmlSchemaSimpleTypeRestriction();
 
-			restriction.BaseTypeName = new XmlQualifiedName("dateTime", "http://www.w3.org/2001/XMLSchema");
+			restriction.BaseTypeName = new XmlQualifiedName("dateTime", XmlSchema.Namespace);
 
 			schemaType.Content = restriction;
 
@@ -464,16 +464,12 @@ namespace Dortalix.SchemaExport
 					element.MaxOccursString = "unbounded";
 				else if(type.Max != 1)
 				{
-					decimal maxOccursDec=new decimal(0);
-					maxOccursDec = new decimal(type.Max);
-					element.MaxOccurs = maxOccursDec;
+					element.MaxOccurs = type.Max;
 				}
 
 				if(type.Min != 1)
 				{
-					decimal minOccursDec=new decimal(0);
-					minOccursDec = new decimal(type.Min);
-					element.MinOccurs = minOccursDec;
+					element.MinOccurs = type.Min;
 				}
 			}
 			// Reference names carry no namespace, matching the top-level item elements built in
@@ -489,7 +485,7 @@ namespace Dortalix.SchemaExport
 					// A built-in XSD type with facets is replaced by a derived simple type,
 					// referenced by its unqualified name; the built-in type stays if that one can't
 					// be built.
-					if(typeNamespace.Equals("http://www.w3.org/2001/XMLSchema") && type.HasFacets)
+					if(typeNamespace.Equals(XmlSchema.Namespace) && type.HasFacets)
 						{
 							XmlSchemaSimpleType schemaType = CreateSimpleType((Item)type, schemaTypeName);
 							element.SchemaTypeName = schemaType != null ? new XmlQualifiedName(schemaType.Name) : schemaTypeName;
@@ -546,9 +542,7 @@ namespace Dortalix.SchemaExport
 						if(tempElement.Name != null && tempElement.Name.Length != 0 
 							&& tempElement.Name.CompareTo(EncodeName(name)) == 0)
 						{
-							{
-								return EncodeName(name) + id;
-							}
+							return EncodeName(name) + id;
 						}
 					}
 				}
