@@ -161,7 +161,7 @@ public class MapTests : ProgramTests
         mms.AddMap("Second");
         mms.AddMap("Third");
 
-        Assert.Equal(3, mms.get_MapCount());
+        Assert.Equal(3, mms.MapCount);
         Assert.Equal("3", mms.m_doc.SelectSingleNode("/MMS/@mapcount").Value);
         XmlNodeList names = mms.m_doc.SelectNodes("/MMS/Map/@name");
         Assert.Equal(new[] { "First", "Second", "Third" }, new[] { names[0].Value, names[1].Value, names[2].Value });

@@ -149,34 +149,32 @@ internal class Module
     /// Reads the 32-bit GCHandle value at byte offset 32 of the scanner and retargets that handle
     /// at logStream. The handle must already be allocated; the slot itself is not changed.
     /// </summary>
-    public static unsafe void SetScannerLogStream(IBM.Dortalix.TypeTreeScanner* sender, System.IO.StreamWriter logStream)
+    public static unsafe void SetScannerLogStream(IBM.Dortalix.TypeTreeScanner* scanner, System.IO.StreamWriter logStream)
     {
-        nint myIntPtr; GCHandle gcHandle2;
-        myIntPtr = new IntPtr(*(int*)(((int)sender) + 32));
-        gcHandle2 = (GCHandle)myIntPtr;
-        gcHandle2.Target = logStream;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)(((int)scanner) + 32));
+        handle.Target = logStream;
     }
     
     /// <summary>
     /// Returns the scanner's first 32-bit field as a pointer.
     /// </summary>
-    public static unsafe void* GetScannerDB(IBM.Dortalix.TypeTreeScanner* sender) {
-        return (void*)*(int*)sender;
+    public static unsafe void* GetScannerDB(IBM.Dortalix.TypeTreeScanner* scanner) {
+        return (void*)*(int*)scanner;
     }
     
     /// <summary>
     /// Only the pointer is stored at offset 4, so the buffer must stay alive while the scanner uses
     /// it.
     /// </summary>
-    public static unsafe void SetScannerTreeFile(IBM.Dortalix.TypeTreeScanner* sender, sbyte* value) {
-        *(int*)(((int)sender) + 4) = (int)value;
+    public static unsafe void SetScannerTreeFile(IBM.Dortalix.TypeTreeScanner* scanner, sbyte* value) {
+        *(int*)(((int)scanner) + 4) = (int)value;
     }
     
     /// <summary>
     /// Reads offset 8, the slot that SetScannerTypePath writes.
     /// </summary>
-    public static unsafe sbyte* GetScannerTypePath(IBM.Dortalix.TypeTreeScanner* sender) {
-        return (sbyte*)*(int*)(((int)sender) + 8);
+    public static unsafe sbyte* GetScannerTypePath(IBM.Dortalix.TypeTreeScanner* scanner) {
+        return (sbyte*)*(int*)(((int)scanner) + 8);
     }
     
     /// <summary>
@@ -184,10 +182,8 @@ internal class Module
     /// a zero slot to a GCHandle throws.
     /// </summary>
     public static unsafe System.IntPtr* AssignLogStreamRoot(System.IntPtr* root, System.IO.StreamWriter log) {
-        nint myIntPtr; GCHandle gcHandle;
-        myIntPtr = new IntPtr(*(int*)root);
-        gcHandle = (GCHandle)myIntPtr;
-        gcHandle.Target = log;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        handle.Target = log;
         return root;
     }
     
@@ -196,13 +192,9 @@ internal class Module
     /// Both slots then refer to one object, but each handle must be freed on its own.
     /// </summary>
     public static unsafe System.IntPtr* CopyHandlerRoot(System.IntPtr* root, System.IntPtr* source) {
-        nint myIntPtr; GCHandle gcHandle;
-        System.IntPtr myIntPtr3; GCHandle gcHandle2;
-        myIntPtr = new IntPtr(*(int*)source);
-        gcHandle = (GCHandle)myIntPtr;
-        gcHandle2 = GCHandle.Alloc(gcHandle.Target);
-        myIntPtr3 = (IntPtr)gcHandle2;
-        *(int*)root = myIntPtr3.ToInt32();
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)source);
+        GCHandle copy = GCHandle.Alloc(handle.Target);
+        *(int*)root = ((IntPtr)copy).ToInt32();
         return root;
     }
     
@@ -212,12 +204,8 @@ internal class Module
     /// a target is assigned.
     /// </summary>
     public static unsafe System.IntPtr* InitLogStreamRoot(System.IntPtr* root) {
-        nint myIntPtr; GCHandle gcHandle = GCHandle.Alloc(null);
-        System.IntPtr intPtr; GCHandle gcHandle2;
-        gcHandle2 = gcHandle;
-        myIntPtr = (IntPtr)gcHandle2;
-        intPtr = myIntPtr;
-        *(int*)root = intPtr.ToInt32();
+        GCHandle handle = GCHandle.Alloc(null);
+        *(int*)root = ((IntPtr)handle).ToInt32();
         return root;
     }
     
@@ -225,28 +213,23 @@ internal class Module
     /// Frees the handle and zeroes the slot, so a second call throws when it converts zero to a
     /// GCHandle.
     /// </summary>
-    public static unsafe void FreeLogStreamRoot(System.IntPtr* log) {
-        nint myIntPtr; GCHandle gcHandle; GCHandle gcHandle1;
-        myIntPtr = new IntPtr(*(int*)log);
-        gcHandle = (GCHandle)myIntPtr;
-        gcHandle1 = gcHandle;
-        gcHandle1.Free();
-        *(int*)log = 0;
+    public static unsafe void FreeLogStreamRoot(System.IntPtr* root) {
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        handle.Free();
+        *(int*)root = 0;
     }
     
     /// <summary>
     /// A null target returns null; a target that is not a StreamWriter makes the cast throw
     /// InvalidCastException.
     /// </summary>
-    public static unsafe System.IO.StreamWriter GetLogStreamRootTarget(System.IntPtr* h) {
-        nint myIntPtr; GCHandle gcHandle;
-        myIntPtr = new IntPtr(*(int*)h);
-        gcHandle = (GCHandle)myIntPtr;
-        return (System.IO.StreamWriter)gcHandle.Target;
+    public static unsafe System.IO.StreamWriter GetLogStreamRootTarget(System.IntPtr* root) {
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        return (System.IO.StreamWriter)handle.Target;
     }
     
-    public static unsafe void SetScannerTypePath(IBM.Dortalix.TypeTreeScanner* sender, sbyte* value) {
-        *(int*)(((int)sender) + 8) = (int)value;
+    public static unsafe void SetScannerTypePath(IBM.Dortalix.TypeTreeScanner* scanner, sbyte* value) {
+        *(int*)(((int)scanner) + 8) = (int)value;
     }
 
     /// <summary>
@@ -254,47 +237,34 @@ internal class Module
     /// and Get methods differs.
     /// </summary>
     public static unsafe System.IntPtr* InitHandlerRoot(System.IntPtr* root) {
-        nint myIntPtr; GCHandle gcHandle = GCHandle.Alloc(null);
-        System.IntPtr intPtr; GCHandle gcHandle2;
-        gcHandle2 = gcHandle;
-        myIntPtr = (IntPtr)gcHandle2;
-        intPtr = myIntPtr;
-        *(int*)root = intPtr.ToInt32();
+        GCHandle handle = GCHandle.Alloc(null);
+        *(int*)root = ((IntPtr)handle).ToInt32();
         return root;
     }
 
-    public static unsafe void FreeHandlerRoot(System.IntPtr* h) {
-        nint myIntPtr; GCHandle gcHandle; GCHandle gcHandle1;
-        myIntPtr = new IntPtr(*(int*)h);
-        gcHandle = (GCHandle)myIntPtr;
-        gcHandle1 = gcHandle;
-        gcHandle1.Free();
-        *(int*)h = 0;
+    public static unsafe void FreeHandlerRoot(System.IntPtr* root) {
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        handle.Free();
+        *(int*)root = 0;
     }
 
     public static unsafe System.IntPtr* AssignHandlerRoot(System.IntPtr* root, IBM.Dortalix.TypeTreeHandler handler) {
-        nint myIntPtr; GCHandle gcHandle;
-        myIntPtr = new IntPtr(*(int*)root);
-        gcHandle = (GCHandle)myIntPtr;
-        gcHandle.Target = handler;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        handle.Target = handler;
         return root;
     }
    
-    public static unsafe IBM.Dortalix.TypeTreeHandler GetHandlerRootTarget(System.IntPtr* h) {
-        nint myIntPtr; GCHandle gcHandle;
-        myIntPtr = new IntPtr(*(int*)h);
-        gcHandle = (GCHandle)myIntPtr;
-        return (IBM.Dortalix.TypeTreeHandler)gcHandle.Target;
+    public static unsafe IBM.Dortalix.TypeTreeHandler GetHandlerRootTarget(System.IntPtr* root) {
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        return (IBM.Dortalix.TypeTreeHandler)handle.Target;
     }
 
     /// <summary>
     /// Reads exactly as GetHandlerRootTarget does.
     /// </summary>
-    public static unsafe IBM.Dortalix.TypeTreeHandler DereferenceHandlerRoot(System.IntPtr* h) {
-        nint myIntPtr; GCHandle gcHandle;
-        myIntPtr = new IntPtr(*(int*)h);
-        gcHandle = (GCHandle)myIntPtr;
-        return (IBM.Dortalix.TypeTreeHandler)gcHandle.Target;
+    public static unsafe IBM.Dortalix.TypeTreeHandler DereferenceHandlerRoot(System.IntPtr* root) {
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        return (IBM.Dortalix.TypeTreeHandler)handle.Target;
     }
 
     /// <summary>
@@ -302,15 +272,15 @@ internal class Module
     /// to the handler at offset 12: StartTypeTree, the walk from that type with range 1..1, then
     /// EndTypeTree. A type that can't be found is written to the log stream at offset 32 instead.
     /// </summary>
-    public static unsafe void ScanTypeTree(IBM.Dortalix.TypeTreeScanner* sender) {
-        sbyte* treeFile = (sbyte*)*(int*)(((int)sender) + 4);
+    public static unsafe void ScanTypeTree(IBM.Dortalix.TypeTreeScanner* scanner) {
+        sbyte* treeFile = (sbyte*)*(int*)(((int)scanner) + 4);
         void* db = OpenTypeDB(treeFile, 0);
-        *(int*)sender = (int)db;
-        ushort root = GetTypeHandle(db, GetScannerTypePath(sender));
+        *(int*)scanner = (int)db;
+        ushort root = GetTypeHandle(db, GetScannerTypePath(scanner));
         if (0 == root) {
-            GetLogStreamRootTarget((System.IntPtr*)(((int)sender) + 32)).WriteLine("The type {0} can't be found in the type tree file {1}.", new string(GetScannerTypePath(sender)), new string(treeFile));
+            GetLogStreamRootTarget((System.IntPtr*)(((int)scanner) + 32)).WriteLine("The type {0} can't be found in the type tree file {1}.", new string(GetScannerTypePath(scanner)), new string(treeFile));
         } else {
-            IBM.Dortalix.TypeTreeHandler handler = GetHandlerRootTarget((System.IntPtr*)(((int)sender) + 12));
+            IBM.Dortalix.TypeTreeHandler handler = GetHandlerRootTarget((System.IntPtr*)(((int)scanner) + 12));
             handler.StartTypeTree();
             ScanType(handler, db, root, 1, 1);
             handler.EndTypeTree();
@@ -389,12 +359,12 @@ internal class Module
         processStartInfo.CreateNoWindow = true;
         processStartInfo.UseShellExecute = false;
        
-        using System.Diagnostics.Process asnCompiler = new System.Diagnostics.Process();
-        asnCompiler.EnableRaisingEvents = false;
-        asnCompiler.StartInfo = processStartInfo;                        
+        using System.Diagnostics.Process exporter = new System.Diagnostics.Process();
+        exporter.EnableRaisingEvents = false;
+        exporter.StartInfo = processStartInfo;                        
         // Start throws if the executable cannot be found by name, and nothing here catches that.
-        asnCompiler.Start();        
-        asnCompiler.WaitForExit();
+        exporter.Start();        
+        exporter.WaitForExit();
 
         // FileInfo is created after the process exits, so Exists and Length show the file as the
         // tool left it.

@@ -127,11 +127,9 @@ namespace IBM.Dortalix
         public unsafe void SetOutputTreeFile(string outputTreeFile) {
             m_outputTreeFile = outputTreeFile;
             if(m_Scanner != null) {
-                sbyte* ptr;
                 // The converted buffer pointer goes into the scanner's field at offset 4, the same
                 // slot that Module.SetScannerTreeFile writes.
-                ptr = Module.ToCharPtr(outputTreeFile);
-                *(int*)(((int)m_Scanner) + 4) = (int)ptr;
+                *(int*)(((int)m_Scanner) + 4) = (int)Module.ToCharPtr(outputTreeFile);
             }
         }
 
@@ -146,26 +144,24 @@ namespace IBM.Dortalix
         /// </summary>
         public override unsafe void SetLogStream(System.IO.StreamWriter logStream) {
             m_logStream = logStream;
-            nint myIntPtr; GCHandle gcHandle;
-            myIntPtr = new IntPtr(*(int*)(((int)m_Scanner) + 32));
-            gcHandle = (GCHandle)myIntPtr;
-            gcHandle.Target = logStream;
+            GCHandle handle = (GCHandle)new IntPtr(*(int*)(((int)m_Scanner) + 32));
+            handle.Target = logStream;
             m_mms.SetLogStream(logStream);
         }
 
         /// <summary>
-        /// Returns the number after the last character with code 95 in a C string, so a name ending
-        /// in that character and 12 gives 12. A null name, a missing character or non-digits after
-        /// it give 0. atoi's result is cut to 16 bits, so 70000 becomes 4464.
+        /// Returns the number after the last '_' in a C string, so a name ending in _12 gives 12. A
+        /// null name, a missing '_' or non-digits after it give 0. atoi's result is cut to 16 bits,
+        /// so 70000 becomes 4464.
         /// </summary>
         private unsafe ushort GetHTypeFromName(sbyte* typeName) {
-            sbyte* cloc;
+            sbyte* separator;
             ushort typeInstanceID = 0;
 
             if(null != typeName) {
-                cloc = Module.strrchr(typeName, 95);
-                if (null != cloc) {
-                    typeInstanceID = (ushort)Module.atoi(cloc + 1);
+                separator = Module.strrchr(typeName, '_');
+                if (null != separator) {
+                    typeInstanceID = (ushort)Module.atoi(separator + 1);
                 }
             }
 

@@ -25,8 +25,10 @@ namespace IBM.Dortalix
             m_doc.LoadXml("<MMS mapcount=\"0\"><Map name=\"\"/></MMS>");
         }
 
-        public Int16 get_MapCount() {
-            return m_mapCount;
+        public Int16 MapCount {
+            get {
+                return m_mapCount;
+            }
         }
 
         /// <summary>
