@@ -74,23 +74,23 @@ internal class Module
     /// </summary>
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "calloc")]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe void* calloc(uint p0, uint p1);
+    public static extern unsafe void* calloc(uint count, uint size);
 
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "??2@YAPAXI@Z")]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "??3@YAXPAX@Z")]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* pointer);
 
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "atoi")]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe int atoi(sbyte* p0);
+    public static extern unsafe int atoi(sbyte* text);
 
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "strrchr")]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe sbyte* strrchr(sbyte* p0, int p1);
+    public static extern unsafe sbyte* strrchr(sbyte* text, int c);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity()]

@@ -213,7 +213,7 @@ internal partial class Module {
 			return 1;
 		}
 		StreamWriter log = new StreamWriter(args[3]);
-		Dortalix.SchemaExport.TypeTreeScanner* scanner = (Dortalix.SchemaExport.TypeTreeScanner*)@new(32u);
+		Dortalix.SchemaExport.TypeTreeScanner* scanner = (Dortalix.SchemaExport.TypeTreeScanner*)@new((uint)sizeof(Dortalix.SchemaExport.TypeTreeScanner));
 		InitTypeRoot((TypeRoot*)((byte*)scanner + 12));
 		InitStackRoot((StackRoot*)((byte*)scanner + 16));
 		InitParserRoot((ParserRoot*)((byte*)scanner + 20));

@@ -69,7 +69,7 @@ namespace IBM.Dortalix
             m_mapStack = new Stack();
             m_mapNameStack = new Stack();
             m_choiceStack = new Stack();
-            m_Scanner = (TypeTreeScanner*)Module.@new(36);
+            m_Scanner = (TypeTreeScanner*)Module.@new((uint)sizeof(TypeTreeScanner));
             Module.AssignHandlerRoot(Module.InitHandlerRoot((System.IntPtr*)(((int)m_Scanner) + 12)), this);
             Module.InitLogStreamRoot((System.IntPtr*)(((int)m_Scanner) + 32));
         }
