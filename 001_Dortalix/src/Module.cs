@@ -126,20 +126,20 @@ internal class Module
     public static unsafe sbyte* ToCharPtr(string input)
     {
         sbyte* cursor;
-        System.Collections.IEnumerator char_enumerator;
+        System.Collections.IEnumerator enumerator;
         sbyte* buffer = null;
         if (null != input && 0 != input.Length)
         {
             buffer = (sbyte*)calloc((uint)(input.Length + 1), 1);
-            char_enumerator = input.GetEnumerator();
-            if (char_enumerator.MoveNext())
+            enumerator = input.GetEnumerator();
+            if (enumerator.MoveNext())
             {
                 cursor = buffer;
                 do
                 {
-                    *cursor = (sbyte)(char)char_enumerator.Current;
+                    *cursor = (sbyte)(char)enumerator.Current;
                     cursor++;
-                } while (char_enumerator.MoveNext());
+                } while (enumerator.MoveNext());
             }
         }
         return buffer;
